@@ -1,0 +1,47 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
+using AspDotNetCoreService.Services;
+using System.IO;
+using DeviceProvisionToolLibrary;
+using System;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using System.Diagnostics;
+
+namespace AspDotNetWebServer2
+{
+    public class Program
+    {
+        public static async Task Main(string[] args)
+        {
+            string pathToContentRoot = string.Empty;
+            await CreateHostBuilder(args).Build().RunAsync();
+        }
+
+        public static IHostBuilder CreateHostBuilder(string[] args) =>
+            Host.CreateDefaultBuilder(args).UseWindowsService()
+            .ConfigureServices((hostContext, services) =>
+            {
+                services.AddHostedService<ServiceA>();
+            })
+                .ConfigureWebHostDefaults(
+                    webBuilder =>
+                    {
+                        string pathToContentRoot = string.Empty;
+                        ProcessModule processModule = Process.GetCurrentProcess().MainModule;
+                        string modelFileName = processModule.FileName;
+                        pathToContentRoot = Path.GetDirectoryName(modelFileName);
+                        webBuilder.UseContentRoot(pathToContentRoot);
+                        string parentDirectory =  Path.GetFullPath(Path.Combine(pathToContentRoot, "wwwroot"));
+                        webBuilder.UseWebRoot(parentDirectory);
+                        webBuilder.ConfigureKestrel((o) => {
+                            o.ConfigureHttpsDefaults((c) => c.ClientCertificateMode = ClientCertificateMode.NoCertificate);
+                        });
+                        webBuilder.UseStartup<StaticFilesSample.StartupDefault>();
+                        webBuilder.UseUrls("https://*:5001");
+                    });
+    }
+}

@@ -1,5 +1,32 @@
 namespace DeviceProvisionToolLibrary
 {
+    /// <summary>
+    /// One device's state in a job; each step status is "none", "pending", "running", "succeed",
+    /// "failed" or "skipped".
+    /// </summary>
+    public abstract class AbstractDeviceOperationStatus
+    {
+        public string modelName { get; set; }
+        public string serialNumber { get; set; }
+        public string softwareVersion { get; set; }
+        public string ipAddress { get; set; }
+        public string macAddress { get; set; }
+        public string tpeInstallationStatus { get; set; }
+        public string softwareUpgradeStatus { get; set; }
+        public string configurationStatus { get; set; }
+        public string registrationStatus { get; set; }
+        public string linuxCommandStatus { get; set; }
+        public string securityStatus { get; set; }
+        public string overallStatus { get; set; }
+        public int completedStep { get; set; }
+        public Message message { get; set; } = new Message();
+        public string latestUpdatedTime { get; set; }
+    }
+
+    public class DeviceOperationStatusList : AbstractDeviceOperationStatus
+    {
+    }
+
     public class DeviceOperationStatus : AbstractDeviceOperationStatus
     {
         /// <summary>

@@ -105,4 +105,23 @@ namespace DeviceProvisionToolLibrary
             }
         }
     }
+
+    /// <summary>
+    /// The device's zone list (/api/v1/device/zoneinfo).
+    /// </summary>
+    public class Timezone
+    {
+        public TimezoneData data { get; set; }
+    }
+
+    public class TimezoneData
+    {
+        public System.Collections.Generic.List<Zone> zone { get; set; }
+    }
+
+    public class Zone
+    {
+        public string cca2 { get; set; }
+        public string name { get; set; }
+    }
 }

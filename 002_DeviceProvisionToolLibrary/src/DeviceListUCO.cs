@@ -167,6 +167,11 @@ namespace DeviceProvisionToolLibrary
             return retDeviceInfo;
         }
 
+        public static void ScanDevices(ref List<DeviceInfo> deviceInfoList, string userName, string password, int timeout)
+        {
+            throw new NotImplementedException("Scanning");
+        }
+
         public static void SetDeviceList(string ip, ref DeviceInfo deviceInfo, Login deviceLogin)
         {
             DeviceLogin deviceAccount = (DeviceLogin)deviceLogin;

@@ -66,4 +66,23 @@ namespace DeviceProvisionToolLibrary
     {
         public List<string> deviceIpList { get; set; }
     }
+
+    /// <summary>
+    /// The devices of a job; LoadPlan holds exactly that.
+    /// </summary>
+    public abstract class AbstractJobs : LoadPlan
+    {
+    }
+
+    public class ConfigurationOfJobs : AbstractJobs
+    {
+        public string configuration { get; set; }
+        public Microsoft.AspNetCore.Http.IFormFile configurationFile { get; set; }
+    }
+
+    public class LinuxCommandOfJobs : AbstractJobs
+    {
+        public string linuxCommand { get; set; }
+        public Microsoft.AspNetCore.Http.IFormFile linuxCommandFile { get; set; }
+    }
 }

@@ -138,4 +138,68 @@ namespace DeviceProvisionToolLibrary
     {
         public string planFileName { get; set; }
     }
+
+    public class PlanUCO
+    {
+        public string planId { get; set; }
+
+        public PlanUCO()
+        {
+        }
+
+        public PlanUCO(SmartPlanReceived smartPlanReceived)
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public PlanUCO(VerifyPlan verifyPlan)
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public PlanUCO(SelectLoadPlan selectLoadPlan)
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public System.Threading.Tasks.Task<int> CreatePlan()
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public System.Threading.Tasks.Task<PlanContent> VerifyPlanFile()
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public int LoadPlan(List<string> provisioningDevices)
+        {
+            throw new System.NotImplementedException("Plan apply");
+        }
+
+        public static string DownloadPlanFile(string planId)
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public static CreatePlanStatusData GetCreatePlanStatus(string planId, out int statusCode)
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public static PlanList GetPlanList()
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public static LoadPlanList GetLoadPlanList()
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+
+        public static int DeletePlan(List<string> planFileNameList)
+        {
+            throw new System.NotImplementedException("Plan packages");
+        }
+    }
 }

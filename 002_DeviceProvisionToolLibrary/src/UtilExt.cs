@@ -27,5 +27,23 @@ namespace DeviceProvisionToolLibrary
             foreach (T item in sequence)
                 func(item);
         }
+
+        /// <summary>
+        /// The text after the first occurrence of value, or the whole text when it is absent.
+        /// </summary>
+        public static string StringAfter(this string text, string value)
+        {
+            int index = text.IndexOf(value, StringComparison.Ordinal);
+            return index < 0 ? text : text.Substring(index + value.Length);
+        }
+
+        /// <summary>
+        /// The text before the last match of regex, or the whole text when nothing matches.
+        /// </summary>
+        public static string StringBeforeLastRegEx(this string text, System.Text.RegularExpressions.Regex regex)
+        {
+            System.Text.RegularExpressions.MatchCollection matches = regex.Matches(text);
+            return matches.Count == 0 ? text : text.Substring(0, matches[matches.Count - 1].Index);
+        }
     }
 }

@@ -97,6 +97,10 @@ namespace DeviceProvisionToolLibrary
 
     }
 
+    public class Dependency
+    {
+    }
+
     public class UpdateInfo
     {
         public UpdateItem data { get; set; }

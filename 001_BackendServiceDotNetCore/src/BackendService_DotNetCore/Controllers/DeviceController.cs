@@ -26,7 +26,7 @@ namespace BackendService_DotNetCore.Controllers
             var returnValue = new TpeAndPlatformList();
             try
             {
-                FileController.DeleteDirectory(Setting.savePath, overwrite: true);
+                FileController.DeleteDirectory(Setting.savePath, recursive: true);
                 while (Setting.scaning)
                 {
                     Thread.Sleep(5000);

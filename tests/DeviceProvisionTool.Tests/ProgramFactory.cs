@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using DeviceProvisionToolLibrary;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace DeviceProvisionTool.Tests
+{
+    /// <summary>
+    /// The program as it runs (Production: errors go to /Home/Error), with the settings JSON of
+    /// the publish folder reset to the shipped one.
+    /// </summary>
+    public class ProgramFactory : WebApplicationFactory<AspDotNetWebServer2.Program>
+    {
+        public ProgramFactory()
+        {
+            ResetSettings();
+        }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseEnvironment("Production");
+        }
+
+        public HttpClient Client()
+        {
+            return CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost/") });
+        }
+
+        public static string SettingsPath => Path.Combine(Setting.BaseDirectoryPath, GetEligibleDeviceUCO.ConfigFileName);
+
+        /// <summary>
+        /// Puts the shipped settings JSON back where Setting.SetBasePath reads it.
+        /// </summary>
+        public void ResetSettings()
+        {
+            Setting.SetBasePath();
+            File.Copy(Path.Combine(AppContext.BaseDirectory, GetEligibleDeviceUCO.ConfigFileName), SettingsPath, true);
+            Setting.GeneralEligibleDeviceList = new EligibleDeviceRoot();
+        }
+    }
+}

@@ -4,6 +4,8 @@ using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace DeviceProvisionToolLibrary
 {
@@ -167,9 +169,47 @@ namespace DeviceProvisionToolLibrary
             return retDeviceInfo;
         }
 
+        /// <summary>
+        /// Scans with the native library, then logs in to each device found on its own worker and
+        /// returns the devices once every worker has reported.
+        /// </summary>
         public static void ScanDevices(ref List<DeviceInfo> deviceInfoList, string userName, string password, int timeout)
         {
-            throw new NotImplementedException("Scanning");
+            lock (LockScan)
+            {
+                int length = 0;
+                IntPtr ptr = IntPtr.Zero;
+                ScanDevice(ref length, ref ptr, timeout);
+                DeviceLogin deviceLogin = new DeviceLogin { acceptEULA = true, name = userName, password = password };
+                lock (Lock)
+                {
+                    newdeviceInfoList = new List<DeviceInfo>();
+                    deviceCount = length;
+                }
+                int size = Marshal.SizeOf(typeof(Device));
+                for (int i = 0; i < length; i++)
+                {
+                    Device device = Marshal.PtrToStructure<Device>(IntPtr.Add(ptr, i * size));
+                    PrintDevices(device);
+                    BackgroundWorker worker = new BackgroundWorker();
+                    worker.DoWork += new DoWorkEventHandler(BGW_DoWork);
+                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
+                    worker.RunWorkerAsync(new List<object> { device, deviceLogin });
+                }
+                Device_FreeData(ptr);
+                while (true)
+                {
+                    lock (Lock)
+                    {
+                        if (newdeviceInfoList.Count >= deviceCount)
+                        {
+                            deviceInfoList = newdeviceInfoList;
+                            break;
+                        }
+                    }
+                    Thread.Sleep(200);
+                }
+            }
         }
 
         public static void SetDeviceList(string ip, ref DeviceInfo deviceInfo, Login deviceLogin)

@@ -71,7 +71,14 @@ def handle(request):
         return route(device, request)
 
 
+def general(device, request):
+    return reply(200, {'data': {'modelName': device['model'], 'serialNumber': device['serial'],
+                                'firmwareVersion': device['firmware'], 'softwareVersion': device['software']}})
+
+
 # (method, path) -> function(device, request) returning (status, content type, body)
-ROUTES = {}
+ROUTES = {
+    ('GET', '/api/v1/device/general'): general,
+}
 # (method, path prefix) -> the same, for paths that end in a name
 PREFIX_ROUTES = {}

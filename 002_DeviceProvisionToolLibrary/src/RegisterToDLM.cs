@@ -235,10 +235,10 @@ namespace DeviceProvisionToolLibrary
                 }
                 else
                 {
-                    // On other platforms environment is never assigned here, so it keeps whatever
-                    // value the property already holds.
+                    // On other platforms environment is the DLM setting of the settings JSON.
                     EligibleDeviceRoot uco = GetEligibleDeviceUCO.ReadConfig();
                     test = uco.data.DLM;
+                    environment = uco.data.DLM;
                 }
                 index++;
             }while (test == null && index < 3) ;
@@ -364,6 +364,7 @@ namespace DeviceProvisionToolLibrary
                 {
                     EligibleDeviceRoot uco = GetEligibleDeviceUCO.ReadConfig();
                     test = uco.data.DLM;
+                    environment = uco.data.DLM;
                 }
                 index++;
             } while (test == null && index < 3);

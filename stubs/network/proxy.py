@@ -18,8 +18,10 @@ import urllib.parse
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import device  # noqa: E402
+import dlm  # noqa: E402
+import iothub  # noqa: E402
 
-SERVICES = [device]
+SERVICES = [device, dlm, iothub]
 STATE = None
 _cert_lock = threading.Lock()
 _contexts = {}

@@ -20,7 +20,18 @@ gcc -shared -fPIC -O2 -DSTUBS_DIR="\"$ROOT/stubs\"" -o "$STATE/DeviceProvisionTo
 cp "$STATE/DeviceProvisionToolLib.dll" "$PUBLISH/"
 cp "$STATE/DeviceProvisionToolLib.dll" "$TESTS/bin/Release/net10.0/"
 
+# Client certificate AutoUpdateUCO loads from curl/ beside the program: a self-signed placeholder
+# with the password the code passes (the update repository stand-in does not check it).
+openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ThingsPro Proxy placeholder" \
+  -keyout "$STATE/thingspro-proxy.key" -out "$STATE/thingspro-proxy.pem" 2>/dev/null
+openssl pkcs12 -export -inkey "$STATE/thingspro-proxy.key" -in "$STATE/thingspro-proxy.pem" \
+  -out "$STATE/thingspro-proxy.pfx" -passout 'pass:<certificate-password>'
+for dir in "$PUBLISH" "$TESTS/bin/Release/net10.0"; do mkdir -p "$dir/curl"; cp "$STATE/thingspro-proxy.pfx" "$dir/curl/"; done
+
 # Network stand-in: devices and cloud services behind an HTTPS proxy.
+# The update repository's data is a fresh copy each run; the tests may rewrite it.
+cp stubs/network/update.json "$STATE/update.json"
+export STUB_UPDATE_FILE=$STATE/update.json
 rm -f "$STATE/port"
 python3 stubs/network/proxy.py "$STATE" 2>"$STATE/network.log" &
 PROXY_PID=$!

@@ -48,9 +48,55 @@ namespace DeviceProvisionToolLibrary
             return JsonConvert.DeserializeObject<EligibleDeviceRoot>(json);
         }
 
+        /// <summary>
+        /// download elibigibledevicelist: the models of the update repository's eligible-device
+        /// list replace the local ones; a failed download keeps and returns the local settings.
+        /// </summary>
         public static EligibleDeviceRoot GetEligibleDevice()
         {
-            throw new NotImplementedException("Update");
+            EligibleDeviceRoot eligibleDevice = ReadConfig();
+            int statusCode = 0;
+            string content = string.Empty;
+            EligibleDeviceRoot downloaded = null;
+            DeviceApi.HttpExecute(GetRepositoryUrl(eligibleDevice.data.DLM) + "/api/v1/eligible-devices", ref statusCode, ref content);
+            if (statusCode == 200)
+            {
+                try
+                {
+                    downloaded = JsonConvert.DeserializeObject<EligibleDeviceRoot>(content);
+                }
+                catch (JsonException ex)
+                {
+                    Setting.logger.LogEvent("Eligible device list unreadable : {0}", ex);
+                }
+            }
+            if (downloaded == null || downloaded.data == null || downloaded.data.models == null)
+            {
+                Setting.logger.LogEvent("Download eligible device list fail : {0}", statusCode);
+                return eligibleDevice;
+            }
+
+            eligibleDevice.data.models = downloaded.data.models;
+            File.WriteAllText(Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, ConfigFileName)), JsonConvert.SerializeObject(eligibleDevice));
+            List<string> supportedModels = new List<string>();
+            foreach (EligibleModel model in eligibleDevice.data.models)
+            {
+                supportedModels.AddRange(model.modelName);
+            }
+            Setting.supportedModelsList = supportedModels;
+            return eligibleDevice;
+        }
+
+        /// <summary>
+        /// The update repository of a DLM environment, as AutoUpdateUCO.GetNewVersionInfo picks it.
+        /// </summary>
+        private static string GetRepositoryUrl(string environment)
+        {
+            if ("stage".Equals(environment))
+                return "https://repo.stage.example";
+            if ("dev".Equals(environment) || "develop".Equals(environment))
+                return "https://repo.dev.example";
+            return "https://repo.cloud.example";
         }
     }
 }

@@ -18,8 +18,9 @@ import urllib.parse
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import device  # noqa: E402
+import update  # noqa: E402
 
-SERVICES = [device]
+SERVICES = [device, update]
 STATE = None
 _cert_lock = threading.Lock()
 _contexts = {}

@@ -56,8 +56,8 @@ def handle(request):
         if version(package['version']) <= version(data['clientVersion']):
             return error(404, 'No newer version')
         return reply(200, {'data': {
-            'id': 1, 'category': 'software', 'packageName': package['name'], 'displayName': 'ThingsPro Proxy',
-            'description': 'ThingsPro Proxy ' + package['version'], 'version': package['version'],
+            'id': 1, 'category': 'software', 'packageName': package['name'], 'displayName': 'Provisioning service',
+            'description': 'Provisioning service ' + package['version'], 'version': package['version'],
             'buildNumber': package['buildNumber'], 'status': 'released', 'message': '',
             'size': len(package_zip(package)), 'publisher': 'update repository stand-in',
             'downloadUrl': base + '.zip', 'checksumUrl': '', 'signatureUrl': '',

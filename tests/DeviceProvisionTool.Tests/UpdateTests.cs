@@ -18,7 +18,7 @@ namespace DeviceProvisionTool.Tests
     public class UpdateTests : IClassFixture<ProgramFactory>, IDisposable
     {
         private const string Upgrade = "/api/v1/utility/tpp-upgrade";
-        private const string PackageUrl = "https://repo.cloud.example/package/ThingsProProxy_1.1.0";
+        private const string PackageUrl = "https://repo.cloud.example/package/ProvisioningService_1.1.0";
         private readonly ProgramFactory factory;
         private readonly HttpClient client;
         private readonly string repositoryFile = Environment.GetEnvironmentVariable("STUB_UPDATE_FILE");
@@ -138,8 +138,8 @@ namespace DeviceProvisionTool.Tests
             for (int i = 0; i < 300 && !LogSince(logStart).Contains("TPP Update exception"); i++)
                 await Task.Delay(100);
 
-            string folder = Path.Combine(Setting.autoUpdateFolderPath, "ThingsProProxy_1.1.0");
-            Assert.StartsWith("ThingsProProxy_1.1.0 1.1.0 (120)", File.ReadAllText(Path.Combine(folder, "readme.txt")));
+            string folder = Path.Combine(Setting.autoUpdateFolderPath, "ProvisioningService_1.1.0");
+            Assert.StartsWith("ProvisioningService_1.1.0 1.1.0 (120)", File.ReadAllText(Path.Combine(folder, "readme.txt")));
             Assert.False(File.Exists(folder + ".zip"));
             JToken record = JToken.Parse(File.ReadAllText(Path.Combine(folder, "SettingFile.json")));
             Assert.Equal(PackageUrl + "/release-note", (string)record["releaseNoteUrl"]);

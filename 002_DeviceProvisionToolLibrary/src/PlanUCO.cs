@@ -1,4 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Ionic.Zip;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
 
 namespace DeviceProvisionToolLibrary
 {
@@ -141,6 +149,14 @@ namespace DeviceProvisionToolLibrary
 
     public class PlanUCO
     {
+        // The sections of the plan inside its package, beside the plan's files.
+        private const string PlanJsonName = "smartPlan.json";
+
+        private SmartPlanReceived smartPlanReceived;
+        private VerifyPlan verifyPlan;
+        private string planFileName;
+        private string password;
+
         public string planId { get; set; }
 
         public PlanUCO()
@@ -149,27 +165,124 @@ namespace DeviceProvisionToolLibrary
 
         public PlanUCO(SmartPlanReceived smartPlanReceived)
         {
-            throw new System.NotImplementedException("Plan packages");
+            this.smartPlanReceived = smartPlanReceived;
+            planId = Guid.NewGuid().ToString();
         }
 
         public PlanUCO(VerifyPlan verifyPlan)
         {
-            throw new System.NotImplementedException("Plan packages");
+            this.verifyPlan = verifyPlan;
+            planFileName = Path.GetFileName(verifyPlan.file.FileName);
+            password = verifyPlan.password;
         }
 
         public PlanUCO(SelectLoadPlan selectLoadPlan)
         {
-            throw new System.NotImplementedException("Plan packages");
+            planFileName = Path.GetFileName(selectLoadPlan.planFileName);
+            password = selectLoadPlan.password;
         }
 
-        public System.Threading.Tasks.Task<int> CreatePlan()
+        /// <summary>
+        /// Packs the sections (as a SmartPlan) and the sent files into one zip protected by the
+        /// planProtection password: Setting.savePath/planId/planName, without extension.
+        /// </summary>
+        public async Task<int> CreatePlan()
         {
-            throw new System.NotImplementedException("Plan packages");
+            int statusCode = 200;
+            DeviceOperationStatus status = new DeviceOperationStatus { overallStatus = "running", latestUpdatedTime = DateTime.UtcNow.ToString("o") };
+            Setting.createPlanStatus = new CreatePlanStatus { planId = planId, deviceOperationStatusList = status, allJobsCompleted = "false" };
+            try
+            {
+                PlanProtection planProtection = JsonConvert.DeserializeObject<PlanProtection>(smartPlanReceived.planProtection);
+                SmartPlan smartPlan = new SmartPlan
+                {
+                    planId = planId,
+                    planName = planProtection.planName,
+                    supportModel = JsonConvert.DeserializeObject<SupportModel>(smartPlanReceived.supportModel),
+                    tpeInstallation = JsonConvert.DeserializeObject<TPEInstallation>(smartPlanReceived.tpeInstallation),
+                    softwareUpgrade = JsonConvert.DeserializeObject<SoftwareUpgrade>(smartPlanReceived.softwareUpgrade),
+                    configuration = JsonConvert.DeserializeObject<Configuration>(smartPlanReceived.configuration),
+                    cloudService = JsonConvert.DeserializeObject<CloudService>(smartPlanReceived.cloudService),
+                    linuxCommand = JsonConvert.DeserializeObject<LinuxCommand>(smartPlanReceived.linuxCommand),
+                    security = JsonConvert.DeserializeObject<Security>(smartPlanReceived.security)
+                };
+                Setting.createPlanStatus.planName = smartPlan.planName;
+                string folder = Path.GetFullPath(Path.Combine(Setting.savePath, planId));
+                FileController.CreateDirectory(folder);
+                using (ZipFile zip = new ZipFile())
+                {
+                    zip.Password = planProtection.password;
+                    zip.Encryption = EncryptionAlgorithm.WinZipAes256;
+                    zip.AddEntry(PlanJsonName, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(smartPlan)));
+                    foreach (IFormFile file in new IFormFile[] { smartPlanReceived.tpeLocalFile, smartPlanReceived.softwareUpgradeFile, smartPlanReceived.configurationFile,
+                        smartPlanReceived.linuxCommandFile, smartPlanReceived.cloudCaCertFile, smartPlanReceived.cloudCaPkFile, smartPlanReceived.cloudrootCaCertFile })
+                    {
+                        if (file != null)
+                        {
+                            zip.AddEntry(Path.GetFileName(file.FileName), file.OpenReadStream());
+                        }
+                    }
+                    await Task.Run(() => zip.Save(Path.Combine(folder, Path.GetFileName(smartPlan.planName))));
+                }
+                status.overallStatus = "succeed";
+            }
+            catch (Exception e)
+            {
+                Setting.logger.LogEvent("Create plan {0} failed : {1}", planId, e);
+                status.overallStatus = "failed";
+                statusCode = 400;
+            }
+            status.latestUpdatedTime = DateTime.UtcNow.ToString("o");
+            Setting.createPlanStatus.allJobsCompleted = "true";
+            return statusCode;
         }
 
-        public System.Threading.Tasks.Task<PlanContent> VerifyPlanFile()
+        /// <summary>
+        /// Opens the package with the password, unpacks its files into the plan's job folder and
+        /// records the package in the loaded list; null with Setting.errorData on a wrong password.
+        /// </summary>
+        public async Task<PlanContent> VerifyPlanFile()
         {
-            throw new System.NotImplementedException("Plan packages");
+            string path = Path.GetFullPath(Path.Combine(Setting.loadPlanPath, planFileName));
+            if (verifyPlan != null)
+            {
+                await FileController.DownloadFile(verifyPlan.file, Setting.loadPlanPath);
+            }
+            SmartPlan smartPlan = null;
+            using (ZipFile zip = ZipFile.Read(path))
+            {
+                MemoryStream planJson = new MemoryStream();
+                try
+                {
+                    zip[PlanJsonName].ExtractWithPassword(planJson, password);
+                    smartPlan = JsonConvert.DeserializeObject<SmartPlan>(Encoding.UTF8.GetString(planJson.ToArray()));
+                    zip.Password = password;
+                    zip.ExtractAll(Setting.loadPlanPath + "plan_" + smartPlan.planId, ExtractExistingFileAction.OverwriteSilently);
+                }
+                catch (BadPasswordException)
+                {
+                    Setting.logger.LogEvent("Verify plan {0}: wrong password", planFileName);
+                    Setting.errorData.error.key = "VERIFY_PLAN_PASSWORD_ERROR";
+                    Setting.errorData.error.message = "Verify Plan: wrong password";
+                }
+            }
+            if (smartPlan == null)
+            {
+                if (verifyPlan != null)
+                {
+                    FileController.DeleteFile(path);
+                }
+                return null;
+            }
+            planId = smartPlan.planId;
+            Setting.planId = planId;
+            Setting.PlanContent = new PlanContent { data = smartPlan };
+
+            LoadPlanList loadPlanList = GetLoadPlanList();
+            loadPlanList.data.RemoveAll(item => item.planFileName.Equals(planFileName));
+            loadPlanList.data.Insert(0, new loadPlanFileData { planFileName = planFileName, latestUsedTime = DateTime.UtcNow.ToString("o") });
+            SaveLoadPlanList(loadPlanList);
+            return Setting.PlanContent;
         }
 
         public int LoadPlan(List<string> provisioningDevices)
@@ -177,29 +290,49 @@ namespace DeviceProvisionToolLibrary
             throw new System.NotImplementedException("Plan apply");
         }
 
+        /// <summary>
+        /// The package of a created plan, or "" for an unknown plan id.
+        /// </summary>
         public static string DownloadPlanFile(string planId)
         {
-            throw new System.NotImplementedException("Plan packages");
+            string folder = Directory.GetDirectories(Setting.savePath).FirstOrDefault(directory => Path.GetFileName(directory).Equals(planId));
+            return folder == null ? string.Empty : Directory.GetFiles(folder).FirstOrDefault() ?? string.Empty;
         }
 
         public static CreatePlanStatusData GetCreatePlanStatus(string planId, out int statusCode)
         {
-            throw new System.NotImplementedException("Plan packages");
+            statusCode = planId != null && planId.Equals(Setting.createPlanStatus.planId) ? 200 : 404;
+            return statusCode == 200 ? new CreatePlanStatusData { data = Setting.createPlanStatus } : null;
         }
 
         public static PlanList GetPlanList()
         {
-            throw new System.NotImplementedException("Plan packages");
+            List<string> names = Directory.GetDirectories(Setting.savePath).SelectMany(Directory.GetFiles).Select(Path.GetFileName).ToList();
+            return new PlanList { count = names.Count, data = names };
         }
 
         public static LoadPlanList GetLoadPlanList()
         {
-            throw new System.NotImplementedException("Plan packages");
+            LoadPlanList loadPlanList = JsonConvert.DeserializeObject<LoadPlanList>(FileController.ReadFile(Setting.LoadPlanListFilePath));
+            return loadPlanList ?? new LoadPlanList { count = 0, data = new List<loadPlanFileData>() };
         }
 
         public static int DeletePlan(List<string> planFileNameList)
         {
-            throw new System.NotImplementedException("Plan packages");
+            LoadPlanList loadPlanList = GetLoadPlanList();
+            foreach (string planFileName in planFileNameList)
+            {
+                FileController.DeleteFile(Path.GetFullPath(Path.Combine(Setting.loadPlanPath, Path.GetFileName(planFileName))));
+                loadPlanList.data.RemoveAll(item => item.planFileName.Equals(planFileName));
+            }
+            SaveLoadPlanList(loadPlanList);
+            return 200;
+        }
+
+        private static void SaveLoadPlanList(LoadPlanList loadPlanList)
+        {
+            loadPlanList.count = loadPlanList.data.Count;
+            File.WriteAllText(Setting.LoadPlanListFilePath, JsonConvert.SerializeObject(loadPlanList));
         }
     }
 }

@@ -68,8 +68,7 @@ namespace DeviceProvisionTool.Tests
         {
             HttpResponseMessage response = await client.GetAsync(Plan + "/" + planId + "?download=true");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            // FileDownloadName replaces the controller's "filename=<name>.zip" header.
-            Assert.Equal(planName, response.Content.Headers.ContentDisposition.FileName);
+            Assert.Equal(planName + ".zip", response.Content.Headers.ContentDisposition.FileName);
             return await response.Content.ReadAsByteArrayAsync();
         }
 

@@ -179,7 +179,7 @@ namespace BackendService_DotNetCore.Controllers
                     Response.Headers["Content-Disposition"] = "attachment; filename=" + fileName + ".zip";
                     Response.Headers["Content-Type"] = "application/zip";
                     var file1 = new FileContentResult(System.IO.File.ReadAllBytes(filePath), "application/zip") {
-                        FileDownloadName = fileName
+                        FileDownloadName = fileName + ".zip"
                     };
                     return file1;
                 }

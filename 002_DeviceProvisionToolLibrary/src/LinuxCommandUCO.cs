@@ -179,6 +179,9 @@ namespace DeviceProvisionToolLibrary
                             // Staggers worker starts by 5 seconds each, so N ready devices take at
                             // least N times 5 seconds to launch.
                             Thread.Sleep(5000);
+                            // A stop or a failed earlier step may have skipped it during the sleep.
+                            if (jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]].linuxCommandStatus.Equals("skipped"))
+                                continue;
                             System.ComponentModel.BackgroundWorker backgroundWorker = new System.ComponentModel.BackgroundWorker();
                             backgroundWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(BGW_LinuxCommand);
                             backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);

@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Newtonsoft.Json;
 
 namespace DeviceProvisionToolLibrary
@@ -52,14 +55,42 @@ namespace DeviceProvisionToolLibrary
             }
         }
 
+        /// <summary>
+        /// The leading "major.minor[.build[.revision]]" of a software version such as "2.2.0" or
+        /// "2.2.0-1234". A device without a software version (empty or null, e.g. no TPE or not
+        /// logged in) gives 0.0, which is below every supported version.
+        /// </summary>
         public static Version GetThingsProVer(string softwareVersion)
         {
-            throw new NotImplementedException("Jobs");
+            Match match = Regex.Match(softwareVersion ?? string.Empty, @"^\d+(\.\d+){1,3}");
+            if (!match.Success)
+            {
+                return new Version(0, 0);
+            }
+            return new Version(match.Value);
         }
 
+        /// <summary>
+        /// Waits for a device that restarts to answer again: logs in once a second until the login
+        /// answers 200 or timeout milliseconds have passed, and returns the last login code (0
+        /// when the device never answered).
+        /// </summary>
         public static int GetWelcome(string ipAddress, Login deviceLogin, int timeout)
         {
-            throw new NotImplementedException("Jobs");
+            int statusCode = 0;
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            do
+            {
+                statusCode = new DeviceApi(deviceLogin, ipAddress).loginStatus;
+                if (statusCode == 200)
+                {
+                    break;
+                }
+                Thread.Sleep(1000);
+            }
+            while (stopwatch.ElapsedMilliseconds < timeout);
+            Setting.logger.LogEvent("[Info]:Welcome of " + ipAddress + " statusCode = " + statusCode + " after " + stopwatch.ElapsedMilliseconds + " ms");
+            return statusCode;
         }
     }
 }

@@ -8,8 +8,8 @@ using Microsoft.AspNetCore.Mvc.Testing;
 namespace DeviceProvisionTool.Tests
 {
     /// <summary>
-    /// The program as it runs (Production: errors go to /Home/Error), with the settings JSON of
-    /// the publish folder reset to the shipped one.
+    /// The program as it runs (Production: errors go to /Home/Error; web root in the publish
+    /// folder), with the settings JSON of the publish folder reset to the shipped one.
     /// </summary>
     public class ProgramFactory : WebApplicationFactory<AspDotNetWebServer2.Program>
     {
@@ -21,6 +21,9 @@ namespace DeviceProvisionTool.Tests
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseEnvironment("Production");
+            // The web root of the published program (its content root is the publish folder),
+            // rather than one beside the test host's dotnet executable.
+            builder.UseWebRoot(Path.Combine(Setting.BaseDirectoryPath, "wwwroot"));
         }
 
         public HttpClient Client()

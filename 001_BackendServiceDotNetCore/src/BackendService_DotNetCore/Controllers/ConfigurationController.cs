@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using DeviceProvisionToolLibrary;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -14,11 +16,20 @@ namespace BackendService_DotNetCore.Controllers
     public class ConfigurationController : ControllerBase
     {
         [HttpPost("{serialNumber}")]
-        public ObjectResult ExportConfigPostAsync(string serialNumber, ExportConfigData ExportConfigData)
+        public ObjectResult ExportConfigPostAsync(string serialNumber, ExportConfigData ExportConfigData, [FromServices] IWebHostEnvironment environment)
         {
             try
             {
-                string url = "https://203.0.113.10:5003/back.tar.gz";
+                // The device of that serial number from the last scan; an unknown one throws here
+                // and answers the error below. Its file goes under the web root, which the program
+                // serves.
+                DeviceInfo deviceInfo = Setting.deviceList.Find(device => device.serialNumber == serialNumber);
+                string fileName = deviceInfo.serialNumber + ".tar.gz";
+                string filePath = Path.Combine(environment.WebRootPath, fileName);
+                FileController.DeleteFile(filePath);
+                if (ConfigurationUCO.ExportConfiguration(Setting.deviceLogin, deviceInfo.ipv6Address, filePath) != 200)
+                    throw new Exception("Export configuration of " + serialNumber + " failed");
+                string url = Request.Scheme + "://" + Request.Host + "/" + fileName;
                 ExportConfigUrlRoot exportConfigUrlRoot = new ExportConfigUrlRoot();
                 exportConfigUrlRoot.data = new ExportConfigUrlData();
                 exportConfigUrlRoot.data.url = url;

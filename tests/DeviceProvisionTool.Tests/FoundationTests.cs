@@ -47,6 +47,7 @@ namespace DeviceProvisionTool.Tests
             Assert.Contains(messages, m => m.Contains("ServiceA is starting."));
 
             // No plan is loaded, so the review route fails outside its own error handling.
+            Setting.PlanContent = new PlanContent();
             HttpResponseMessage error = await logClient.PutAsync("/api/v1/utility/plan/nothing-loaded", Json("{\"provisioningDevices\":[]}"));
             string page = await error.Content.ReadAsStringAsync();
             Assert.Equal(HttpStatusCode.InternalServerError, error.StatusCode);

@@ -20,8 +20,9 @@ sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import device  # noqa: E402
 import dlm  # noqa: E402
 import iothub  # noqa: E402
+import update  # noqa: E402
 
-SERVICES = [device, dlm, iothub]
+SERVICES = [device, dlm, iothub, update]
 STATE = None
 _cert_lock = threading.Lock()
 _contexts = {}

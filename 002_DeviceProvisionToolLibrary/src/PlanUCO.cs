@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -285,9 +286,89 @@ namespace DeviceProvisionToolLibrary
             return Setting.PlanContent;
         }
 
+        /// <summary>
+        /// Applies the loaded plan to the devices: the job status of the devices (as a job route
+        /// makes it) with each enabled section's step "pending", the CSV report, then in the
+        /// background each device's time and the steps in the CSV's order, each step waiting for
+        /// the earlier ones. A section that is not enabled leaves its step "none". Returns 200
+        /// once started.
+        /// </summary>
         public int LoadPlan(List<string> provisioningDevices)
         {
-            throw new System.NotImplementedException("Plan apply");
+            SmartPlan smartPlan = Setting.PlanContent.data;
+            string folderName = Setting.loadPlanPath + "plan_" + smartPlan.planId;
+            JobStatus jobStatus = JobUCO.CreateJobStatus(provisioningDevices, smartPlan.planId);
+            jobStatus.provisioningMode = smartPlan.supportModel?.supportMode;
+
+            bool tpeInstallation = smartPlan.tpeInstallation != null && smartPlan.tpeInstallation.enable;
+            bool softwareUpgrade = smartPlan.softwareUpgrade != null && smartPlan.softwareUpgrade.enable;
+            bool configuration = smartPlan.configuration != null && smartPlan.configuration.enable;
+            bool cloudService = smartPlan.cloudService != null && smartPlan.cloudService.enable;
+            bool linuxCommand = smartPlan.linuxCommand != null && smartPlan.linuxCommand.enable;
+            // The security section has no enable flag: it is enabled when it asks for something.
+            bool security = smartPlan.security != null && (smartPlan.security.disableProvisionService || !string.IsNullOrEmpty(smartPlan.security.newPassword));
+            Setting.allStepCount = new[] { tpeInstallation, softwareUpgrade, configuration, cloudService, linuxCommand, security }.Count(enabled => enabled);
+
+            // Every step marks its devices "pending" before any starts, so each waits for the
+            // earlier ones.
+            TpeInstallUCO tpeInstallUCO = tpeInstallation ? new TpeInstallUCO(jobStatus, provisioningDevices, smartPlan.tpeInstallation) : null;
+            SoftwareUpgradeUCO softwareUpgradeUCO = softwareUpgrade ? new SoftwareUpgradeUCO(jobStatus, provisioningDevices, smartPlan.softwareUpgrade) : null;
+            ConfigurationUCO configurationUCO = null;
+            if (configuration)
+            {
+                // ConfigurationUCO reads the file name only; the file is already in the folder.
+                ConfigurationOfJobs configurationOfJobs = new ConfigurationOfJobs
+                {
+                    deviceIpList = provisioningDevices,
+                    configuration = JsonConvert.SerializeObject(smartPlan.configuration),
+                    configurationFile = new FormFile(Stream.Null, 0, 0, "configurationFile", smartPlan.configuration.configurationFileName)
+                };
+                configurationUCO = new ConfigurationUCO(jobStatus, configurationOfJobs);
+            }
+            DeviceRegistrationUCO deviceRegistrationUCO = cloudService ? new DeviceRegistrationUCO(jobStatus, provisioningDevices, smartPlan.cloudService) : null;
+            LinuxCommandUCO linuxCommandUCO = null;
+            if (linuxCommand)
+            {
+                LinuxCommandOfJobs linuxCommandOfJobs = new LinuxCommandOfJobs
+                {
+                    deviceIpList = provisioningDevices,
+                    linuxCommand = JsonConvert.SerializeObject(smartPlan.linuxCommand),
+                    linuxCommandFile = new FormFile(Stream.Null, 0, 0, "linuxCommandFile", smartPlan.linuxCommand.linuxCommandFileName)
+                };
+                linuxCommandUCO = new LinuxCommandUCO(jobStatus, linuxCommandOfJobs);
+            }
+            DeviceSecurityUCO deviceSecurityUCO = security ? new DeviceSecurityUCO(jobStatus, provisioningDevices, smartPlan.security) : null;
+
+            BackgroundWorker backgroundWorker = new BackgroundWorker();
+            backgroundWorker.DoWork += (sender, e) =>
+            {
+                foreach (DeviceOperationStatusList deviceOperationStatus in jobStatus.deviceOperationStatusList)
+                {
+                    int statusCode = 0;
+                    string responseString = string.Empty;
+                    DeviceGeneralApiUCO.SyncTime(deviceOperationStatus.ipAddress, ref statusCode, ref responseString, Setting.deviceLogin);
+                    Setting.logger.LogEvent("[Info]:Sync time of " + deviceOperationStatus.ipAddress + " statusCode = " + statusCode);
+                }
+                if (tpeInstallUCO != null) StartStep((s, a) => tpeInstallUCO.InstallTpe(folderName));
+                if (softwareUpgradeUCO != null) StartStep((s, a) => softwareUpgradeUCO.UpgradeSoftware(folderName));
+                if (configurationUCO != null) StartStep((s, a) => configurationUCO.ImportConfiguration(folderName));
+                if (deviceRegistrationUCO != null) StartStep((s, a) => deviceRegistrationUCO.RegisterDevices(folderName));
+                if (linuxCommandUCO != null) StartStep((s, a) => linuxCommandUCO.ImportCommand(folderName));
+                if (deviceSecurityUCO != null) StartStep((s, a) => deviceSecurityUCO.SetSecurity());
+            };
+            backgroundWorker.RunWorkerAsync();
+            Setting.logger.LogEvent("[Info]:Plan " + smartPlan.planId + " applied to " + jobStatus.deviceOperationStatusList.Count + " device(s), " + Setting.allStepCount + " step(s)");
+            return 200;
+        }
+
+        /// <summary>
+        /// A step's waiting loop on its own background worker.
+        /// </summary>
+        private static void StartStep(DoWorkEventHandler step)
+        {
+            BackgroundWorker backgroundWorker = new BackgroundWorker();
+            backgroundWorker.DoWork += step;
+            backgroundWorker.RunWorkerAsync();
         }
 
         /// <summary>

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
@@ -90,6 +94,232 @@ namespace DeviceProvisionToolLibrary
             }
             while (stopwatch.ElapsedMilliseconds < timeout);
             Setting.logger.LogEvent("[Info]:Welcome of " + ipAddress + " statusCode = " + statusCode + " after " + stopwatch.ElapsedMilliseconds + " ms");
+            return statusCode;
+        }
+
+        /// <summary>
+        /// Shared by all workers, so a URL package is downloaded once.
+        /// </summary>
+        private static readonly object LockDownload = new object();
+
+        public JobStatus jobStatus { get; set; }
+
+        public SoftwareUpgrade softwareUpgrade { get; set; }
+
+        public string folderName { get; set; }
+
+        public int deviceCount { get; set; }
+
+        public int jobDeviceCount { get; set; }
+
+        public List<int> deviceIndexList { get; set; }
+
+        public SoftwareUpgradeUCO()
+        {
+        }
+
+        /// <summary>
+        /// Marks each job device whose address matches a status entry that has not failed as
+        /// "pending" and remembers its index.
+        /// </summary>
+        public SoftwareUpgradeUCO(JobStatus jobStatus, List<string> deviceIpList, SoftwareUpgrade softwareUpgrade)
+        {
+            this.jobStatus = jobStatus;
+            this.softwareUpgrade = softwareUpgrade;
+            deviceCount = jobStatus.deviceOperationStatusList.Count;
+            jobDeviceCount = deviceIpList.Count;
+            deviceIndexList = new List<int>();
+            for (int i = 0; i < jobDeviceCount; i++)
+            {
+                for (int j = 0; j < deviceCount; j++)
+                {
+                    if (jobStatus.deviceOperationStatusList[j].overallStatus == "failed")
+                        continue;
+                    if (!deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
+                        continue;
+                    jobStatus.deviceOperationStatusList[j].softwareUpgradeStatus = "pending";
+                    jobStatus.deviceOperationStatusList[j].latestUpdatedTime = DateTime.UtcNow.ToString("o");
+                    deviceIndexList.Add(j);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Polls every 5 seconds and starts a worker for each pending device once its TPE
+        /// installation is finished; returns when no device is still pending.
+        /// </summary>
+        public void UpgradeSoftware(string folderName)
+        {
+            this.folderName = folderName;
+            List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();
+            while (true)
+            {
+                bool allFinish = true;
+                for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
+                {
+                    DeviceOperationStatusList newDeviceOperationStatus = jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]];
+                    if (!newDeviceOperationStatus.softwareUpgradeStatus.Equals("pending"))
+                        continue;
+                    if (!JobUCO.GetStatus(newDeviceOperationStatus.tpeInstallationStatus))
+                    {
+                        allFinish = false;
+                        continue;
+                    }
+                    // The worker sets "running" itself; it is set here too so the next poll does
+                    // not start a second worker for the same device.
+                    newDeviceOperationStatus.softwareUpgradeStatus = "running";
+                    BackgroundWorker backgroundWorker = new BackgroundWorker();
+                    backgroundWorker.DoWork += new DoWorkEventHandler(BGW_SoftwareUpgrade);
+                    backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
+                    backgroundWorkers.Add(backgroundWorker);
+                }
+                if (allFinish) { break; }
+                Thread.Sleep(5000);
+            }
+        }
+
+        /// <summary>
+        /// Per-device worker: sends the plan's package (its local file, or the one downloaded from
+        /// its URL) to the device, waits for the device to restart and stores the new version.
+        /// </summary>
+        private void BGW_SoftwareUpgrade(object sender, DoWorkEventArgs e)
+        {
+            int deviceIndex = (int)e.Argument;
+            DeviceOperationStatusList status = jobStatus.deviceOperationStatusList[deviceIndex];
+            Debug.WriteLine("[Info]:Prepare to device Software Upgrade of" + status.ipAddress);
+            Setting.logger.LogEvent("[Info]:Prepare to device Software Upgrade of" + status.ipAddress);
+
+            status.message.key = null;
+            status.overallStatus = "running";
+            status.softwareUpgradeStatus = "running";
+            status.latestUpdatedTime = DateTime.UtcNow.ToString("o");
+            Setting.exportCSV.WriteToCSV(status);
+
+            Login newlogin = Setting.deviceLogin;
+            // A device whose TPE this plan installed is reached with the default login.
+            if (!status.tpeInstallationStatus.Equals("none"))
+            {
+                newlogin = Setting.defaultLogin;
+            }
+
+            int statusCode = 0;
+            try
+            {
+                string filepath = softwareUpgrade.isLocal ? Path.GetFullPath(Path.Combine(folderName, softwareUpgrade.softwareUpgradeFileName)) : GetPackageByUrl(softwareUpgrade.url, folderName);
+                if (filepath == null || !File.Exists(filepath))
+                {
+                    status.message.key = "SOFTWARE_UPGRADE_FILE_NOT_FOUND";
+                    status.message.value = "[Software Upgrade] : Cannot retrieve the software package. Check the file location or URL";
+                    statusCode = 400;
+                }
+                else
+                {
+                    statusCode = UpgradeSoftware(newlogin, status.ipAddress, filepath);
+                    if (statusCode == 200)
+                    {
+                        statusCode = GetWelcome(status.ipAddress, newlogin, 600000);
+                        if (statusCode == 200)
+                        {
+                            string softwareVersion = string.Empty;
+                            string firmwareVersion = string.Empty;
+                            GetCurrentFirmwareVersion(status.ipAddress, ref statusCode, ref softwareVersion, ref firmwareVersion, newlogin);
+                            status.softwareVersion = softwareVersion;
+                        }
+                        else
+                        {
+                            status.message.key = "WAIT_REBOOT_TIMEOUT_ERROR";
+                            status.message.value = "[Software Upgrade] : Waiting for device reboot timeout. Please check the connection between ThingsPro Proxy and the target unit.";
+                        }
+                    }
+                    else if (statusCode != 0)
+                    {
+                        status.message.key = "SOFTWARE_UPGRADE_ERROR";
+                        status.message.value = "[Software Upgrade] : The device did not accept the software package.";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                statusCode = 400;
+                status.message.key = "SOFTWARE_UPGRADE_EXCEPTION";
+                status.message.value = "[Software Upgrade] : Unknown Error - Code: {" + ex.ToString() + "}";
+                Setting.logger.LogEvent("Software Upgrade Exception : {0}", ex);
+            }
+
+            if (statusCode == 200)
+            {
+                status.completedStep++;
+                status.message.value = "[Software Upgrade] Step " + status.completedStep + " of " + Setting.allStepCount + " is completed.";
+                status.softwareUpgradeStatus = "succeed";
+            }
+            else
+            {
+                if (statusCode == 0)
+                {
+                    status.message.key = "DEVICE_DISCONNECT";
+                    status.message.value = "[Software Upgrade] : Unknown Error - code: TIMEOUT";
+                }
+                status.softwareUpgradeStatus = "failed";
+                JobUCO.SetJobsSkipped(ref status);
+            }
+            JobUCO.CheckStatusSetLed(ref status, newlogin);
+            status.latestUpdatedTime = DateTime.UtcNow.ToString("o");
+            Setting.exportCSV.WriteToCSV(status);
+            Setting.logger.LogEvent("[Info]:Software Upgrade of " + status.ipAddress + " is " + status.softwareUpgradeStatus + "\n");
+        }
+
+        /// <summary>
+        /// The package of a URL: downloaded into the folder the first time and kept in
+        /// Setting.SoftwareUpgradeByUrlList for the other devices; null if the download fails.
+        /// </summary>
+        public static string GetPackageByUrl(string url, string folderName)
+        {
+            lock (LockDownload)
+            {
+                SoftwareUpgradeByUrl softwareUpgradeByUrl = Setting.SoftwareUpgradeByUrlList.Find(item => item.url.Equals(url));
+                if (softwareUpgradeByUrl != null)
+                {
+                    return softwareUpgradeByUrl.filePath;
+                }
+                Certificates.Instance.GetCertificatesAutomatically();
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                Uri uri = new Uri(url);
+                RestSharp.RestClient client = new RestSharp.RestClient(uri.GetLeftPart(UriPartial.Authority));
+                RestSharp.RestRequest request = new RestSharp.RestRequest(uri.PathAndQuery, RestSharp.Method.GET);
+                RestSharp.IRestResponse response = client.Execute(request);
+                Setting.logger.LogEvent("[Info]:Download software package " + url + " statusCode = " + (int)response.StatusCode);
+                if ((int)response.StatusCode != 200)
+                {
+                    return null;
+                }
+                FileController.CreateDirectory(folderName);
+                string filePath = Path.GetFullPath(Path.Combine(folderName, Path.GetFileName(uri.LocalPath)));
+                File.WriteAllBytes(filePath, response.RawBytes);
+                Setting.SoftwareUpgradeByUrlList.Add(new SoftwareUpgradeByUrl { url = url, filePath = filePath });
+                return filePath;
+            }
+        }
+
+        /// <summary>
+        /// Sends a software package to the device (multipart POST /api/v1/upgrades); the device
+        /// installs it and restarts. Returns the HTTP code, 0 when nothing answered.
+        /// </summary>
+        public static int UpgradeSoftware(Login login, string ipAddress, string fileName)
+        {
+            string accessToken = string.Empty;
+            int statusCode = LoginDevice.GetLogin(login, ipAddress, "/api/v1/auth", ref accessToken);
+            Debug.WriteLine("Login statusCode: {0}", statusCode);
+
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            var deviceClient = new RestSharp.RestClient(string.Format("https://{0}", ipAddress));
+            var deviceRequest = new RestSharp.RestRequest("api/v1/upgrades", RestSharp.Method.POST);
+            deviceRequest.AddHeader("Content-Type", "multipart/form-data");
+            deviceRequest.AddHeader("Authorization", "Bearer " + accessToken);
+            deviceRequest.AddFile("file", fileName);
+            var response = deviceClient.Execute(deviceRequest);
+            statusCode = (int)response.StatusCode;
+            Debug.WriteLine("Response: {0}", response.Content);
+            Setting.logger.LogEvent(string.Format("[Info]:Upgrade software of {0} code = {1} {2}", ipAddress, statusCode, response.Content));
             return statusCode;
         }
     }

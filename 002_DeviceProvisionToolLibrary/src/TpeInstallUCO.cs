@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -59,6 +64,176 @@ namespace DeviceProvisionToolLibrary
                 Setting.logger.LogEvent("Enable provisioning configuration Exception : {0}", ex);
             }
             return statusCode;
+        }
+
+        public JobStatus jobStatus { get; set; }
+
+        public TPEInstallation tpeInstallation { get; set; }
+
+        /// <summary>
+        /// Full path of the plan's TPE package.
+        /// </summary>
+        public string filepath { get; set; }
+
+        public int deviceCount { get; set; }
+
+        public int jobDeviceCount { get; set; }
+
+        public List<int> deviceIndexList { get; set; }
+
+        /// <summary>
+        /// Marks each job device without TPE (no software version) whose address matches a status
+        /// entry that has not failed as "pending". A device that has TPE keeps "none": the later
+        /// steps switch to the default login once this status is other than "none".
+        /// </summary>
+        public TpeInstallUCO(JobStatus jobStatus, List<string> deviceIpList, TPEInstallation tpeInstallation)
+        {
+            this.jobStatus = jobStatus;
+            this.tpeInstallation = tpeInstallation;
+            deviceCount = jobStatus.deviceOperationStatusList.Count;
+            jobDeviceCount = deviceIpList.Count;
+            deviceIndexList = new List<int>();
+            for (int i = 0; i < jobDeviceCount; i++)
+            {
+                for (int j = 0; j < deviceCount; j++)
+                {
+                    if (jobStatus.deviceOperationStatusList[j].overallStatus == "failed")
+                        continue;
+                    if (!deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
+                        continue;
+                    if (!string.IsNullOrEmpty(jobStatus.deviceOperationStatusList[j].softwareVersion))
+                        continue;
+                    jobStatus.deviceOperationStatusList[j].tpeInstallationStatus = "pending";
+                    jobStatus.deviceOperationStatusList[j].latestUpdatedTime = DateTime.UtcNow.ToString("o");
+                    deviceIndexList.Add(j);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The first step: a worker for each pending device at once. A missing package fails every
+        /// device without contacting any.
+        /// </summary>
+        public void InstallTpe(string folderName)
+        {
+            filepath = Path.GetFullPath(Path.Combine(folderName, tpeInstallation.tpeLocalFileName));
+            if (!File.Exists(filepath))
+            {
+                for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
+                {
+                    DeviceOperationStatusList status = jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]];
+                    status.tpeInstallationStatus = "failed";
+                    status.message.key = "TPE_PACKAGE_NOT_FOUND";
+                    status.message.value = "[TPE Installation] : Cannot retrieve the TPE package. Check the file location";
+                    JobUCO.SetJobsSkipped(ref status);
+                    JobUCO.CheckStatusSetLed(ref status, Setting.deviceLogin);
+                    Setting.exportCSV.WriteToCSV(status);
+                }
+                return;
+            }
+            List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();
+            for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
+            {
+                if (!jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]].tpeInstallationStatus.Equals("pending"))
+                    continue;
+                jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]].tpeInstallationStatus = "running";
+                BackgroundWorker backgroundWorker = new BackgroundWorker();
+                backgroundWorker.DoWork += new DoWorkEventHandler(BGW_TpeInstall);
+                backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
+                backgroundWorkers.Add(backgroundWorker);
+            }
+        }
+
+        /// <summary>
+        /// Per-device worker: copies the package to the device over SCP with the platform account,
+        /// runs it there over SSH (as a Linux command file is run), waits for the device's API to
+        /// answer with the default login and reads the installed version.
+        /// </summary>
+        private void BGW_TpeInstall(object sender, DoWorkEventArgs e)
+        {
+            int deviceIndex = (int)e.Argument;
+            DeviceOperationStatusList status = jobStatus.deviceOperationStatusList[deviceIndex];
+            Debug.WriteLine("[Info]:Prepare to device TPE Installation of" + status.ipAddress);
+            Setting.logger.LogEvent("[Info]:Prepare to device TPE Installation of" + status.ipAddress);
+
+            status.message.key = null;
+            status.overallStatus = "running";
+            status.tpeInstallationStatus = "running";
+            status.latestUpdatedTime = DateTime.UtcNow.ToString("o");
+            Setting.exportCSV.WriteToCSV(status);
+
+            int statusCode = 0;
+            try
+            {
+                SCPParameter scpParameter = new SCPParameter();
+                // The stored address without its ":8443" port, as the Linux command step copies.
+                scpParameter.ipv6Address = status.ipAddress.Substring(0, status.ipAddress.IndexOf(":8443"));
+                scpParameter.username = Setting.platformAccount.userName;
+                scpParameter.password = Setting.platformAccount.password;
+                scpParameter.localFilePath = filepath;
+                scpParameter.remoteFilePath = "/home/selmeria/" + Path.GetFileName(filepath);
+                if (!PlatformUCO.CopyPackageToDevice(scpParameter))
+                {
+                    status.message.key = "COPY_PACKAGE_TO_DEVICE_ERROR";
+                    status.message.value = "[TPE Installation] : Can't upload the TPE package to the target device.";
+                    statusCode = 400;
+                }
+                else
+                {
+                    LinuxCommand installCommand = new LinuxCommand { enable = true, timeout = 1800, linuxCommandFileName = Path.GetFileName(filepath) };
+                    LinuxResponse linuxResponse = LinuxExecuteFileUCO.RunExecFileAsync(scpParameter, Path.GetFileName(filepath), installCommand);
+                    if (linuxResponse.exit != 0)
+                    {
+                        status.message.key = "TPE_INSTALLATION_ERROR";
+                        status.message.value = "[TPE Installation] : The TPE package failed to install - code: {" + linuxResponse.exit + "}";
+                        statusCode = 400;
+                    }
+                    else
+                    {
+                        statusCode = SoftwareUpgradeUCO.GetWelcome(status.ipAddress, Setting.defaultLogin, 600000);
+                        if (statusCode == 200)
+                        {
+                            string softwareVersion = string.Empty;
+                            string firmwareVersion = string.Empty;
+                            SoftwareUpgradeUCO.GetCurrentFirmwareVersion(status.ipAddress, ref statusCode, ref softwareVersion, ref firmwareVersion, Setting.defaultLogin);
+                            status.softwareVersion = softwareVersion;
+                        }
+                        else
+                        {
+                            status.message.key = "WAIT_REBOOT_TIMEOUT_ERROR";
+                            status.message.value = "[TPE Installation] : Waiting for TPE to start timeout. Please check the connection between ThingsPro Proxy and the target unit.";
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                statusCode = 400;
+                status.message.key = "TPE_INSTALLATION_EXCEPTION";
+                status.message.value = "[TPE Installation] : Unknown Error - Code: {" + ex.ToString() + "}";
+                Setting.logger.LogEvent("TPE Installation Exception : {0}", ex);
+            }
+
+            if (statusCode == 200)
+            {
+                status.completedStep++;
+                status.message.value = "[TPE Installation] Step " + status.completedStep + " of " + Setting.allStepCount + " is completed.";
+                status.tpeInstallationStatus = "succeed";
+            }
+            else
+            {
+                if (statusCode == 0)
+                {
+                    status.message.key = "DEVICE_DISCONNECT";
+                    status.message.value = "[TPE Installation] : Unknown Error - code: TIMEOUT";
+                }
+                status.tpeInstallationStatus = "failed";
+                JobUCO.SetJobsSkipped(ref status);
+            }
+            JobUCO.CheckStatusSetLed(ref status, Setting.defaultLogin);
+            status.latestUpdatedTime = DateTime.UtcNow.ToString("o");
+            Setting.exportCSV.WriteToCSV(status);
+            Setting.logger.LogEvent("[Info]:TPE Installation of " + status.ipAddress + " is " + status.tpeInstallationStatus + "\n");
         }
     }
 }

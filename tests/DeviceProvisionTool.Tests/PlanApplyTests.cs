@@ -217,5 +217,47 @@ namespace DeviceProvisionTool.Tests
                 Assert.True((bool)Execute(new DeviceApi(NewAdmin, ip), "GET", "/api/v1/device/time").Item2["data"]["ntp"]["enable"]);
             }
         }
+
+        [Fact]
+        public async Task ApplyPlan_AFailedStepSkipsTheLaterOnes_TpeCopy_DlmConflict_IotEdgeRolledBack()
+        {
+            // The first device is already enrolled in another DLM project; the second's IoT Edge id
+            // is taken in the hub by a plain device.
+            Assert.Equal(200, Execute(new DeviceApi("prod", DlmAccount), "POST", "/api/v1/projects/" + FactoryA + "/enroll?mode=text",
+                "{\"mac\":\"00904E1A2B01\",\"modelName\":\"AIG-301\",\"serialNumber\":\"TAIGB1000001\"}").Item1);
+            Execute(new DeviceApi(Hub, HubKeyName, HubKey), "PUT", "/devices/TGWB20000002?api-version=2018-06-30", "{\"deviceId\":\"TGWB20000002\",\"capabilities\":{\"iotEdge\":false}}");
+            string connectionString = "HostName=" + Hub + ";SharedAccessKeyName=" + HubKeyName + ";SharedAccessKey=" + HubKey;
+            var sections = new Dictionary<string, string>
+            {
+                ["tpeInstallation"] = "{\"enable\":true,\"installationVersion\":\"2.4.0\",\"tpeLocalFileName\":\"tpe-2.4.0.tar.gz\"}",
+                ["cloudService"] = "{\"enable\":true,\"serviceType\":\"\",\"cloudServiceList\":["
+                    + "{\"serviceType\":\"azureIotEdge\",\"post\":{\"connectionString\":\"" + connectionString + "\"}},"
+                    + "{\"serviceType\":\"dlm\",\"post\":{\"email\":\"provisioner@example.com\",\"password\":\"Dlm@2026\",\"enableAutoConnect\":true,\"reconnectInterval\":60,\"projectName\":\"Factory B\"}}]}",
+                ["security"] = "{\"disableProvisionService\":false,\"newPassword\":\"Line7#admin\"}"
+            };
+            var files = new Dictionary<string, string> { ["tpeLocalFile"] = File("tpe-2.4.0.tar.gz", new byte[] { 0x1f, 0x8b, 8, 0 }) };
+            // The third device's account differs from the scan's: no software version, so TPE is
+            // installed on it alone; SSH cannot reach its link-local address here.
+            (_, JToken job) = await ApplyPlan(sections, files, "00904E1A2B01", "00904E1A2B02", "00904E1A2B03");
+
+            JToken first = Device(job, "TAIGB1000001"), second = Device(job, "TGWB20000002"), third = Device(job, "TAIGB1000003");
+            Assert.Equal("none,none,none,failed,none,skipped,failed", Steps(first));
+            Assert.Equal("DLM_SERVER_ERROR", (string)first["message"]["key"]);
+            Assert.Equal("[Cloud Enrollment] Selmeria DLM Service: The device is already registered with another project.", (string)first["message"]["value"]);
+            Assert.Equal("none,none,none,failed,none,skipped,failed", Steps(second));
+            Assert.Equal("AZURE_IOT_EDGE_DEVICE_SYMMETRICKEY_ERROR", (string)second["message"]["key"]);
+            Assert.Equal("failed,none,none,skipped,none,skipped,failed", Steps(third));
+            Assert.Equal("COPY_PACKAGE_TO_DEVICE_ERROR", (string)third["message"]["key"]);
+            Assert.Equal("[TPE Installation] : Can't upload the TPE package to the target device.", (string)third["message"]["value"]);
+
+            // The edge registration of the first device stays; the second's is deleted again.
+            Assert.True((bool)Execute(new DeviceApi(Hub, HubKeyName, HubKey), "GET", "/devices/TAIGB1000001?api-version=2018-06-30").Item2["capabilities"]["iotEdge"]);
+            int deleted = 0;
+            for (int i = 0; i < 20 && deleted != 404; i++, Thread.Sleep(250))
+                deleted = Execute(new DeviceApi(Hub, HubKeyName, HubKey), "GET", "/devices/TGWB20000002?api-version=2018-06-30").Item1;
+            Assert.Equal(404, deleted);
+            string token = string.Empty;
+            Assert.Equal(200, LoginDevice.GetLogin(Admin, (string)first["ipAddress"], "/api/v1/auth", ref token));
+        }
     }
 }

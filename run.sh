@@ -23,8 +23,8 @@ cp "$STATE/DeviceProvisionToolLib.dll" "$TESTS/bin/Release/net10.0/"
 # Client certificate AutoUpdateUCO loads from curl/ beside the program: a self-signed placeholder
 # with the password the code passes (the update repository stand-in does not check it).
 openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Update client placeholder" \
-  -keyout "$STATE/thingspro-proxy.key" -out "$STATE/thingspro-proxy.pem" 2>/dev/null
-openssl pkcs12 -export -inkey "$STATE/thingspro-proxy.key" -in "$STATE/thingspro-proxy.pem" \
+  -keyout "$STATE/update-client.key" -out "$STATE/update-client.pem" 2>/dev/null
+openssl pkcs12 -export -inkey "$STATE/update-client.key" -in "$STATE/update-client.pem" \
   -out "$STATE/thingspro-proxy.pfx" -passout 'pass:<certificate-password>'
 for dir in "$PUBLISH" "$TESTS/bin/Release/net10.0"; do mkdir -p "$dir/curl"; cp "$STATE/thingspro-proxy.pfx" "$dir/curl/"; done
 

@@ -228,7 +228,7 @@ namespace DeviceProvisionToolLibrary
                         else
                         {
                             status.message.key = "WAIT_REBOOT_TIMEOUT_ERROR";
-                            status.message.value = "[Software Upgrade] : Waiting for device reboot timeout. Please check the connection between ThingsPro Proxy and the target unit.";
+                            status.message.value = "[Software Upgrade] : Waiting for device reboot timeout. Please check the connection between this program and the target unit.";
                         }
                     }
                     else if (statusCode != 0)

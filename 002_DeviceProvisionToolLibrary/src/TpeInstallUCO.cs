@@ -201,7 +201,7 @@ namespace DeviceProvisionToolLibrary
                         else
                         {
                             status.message.key = "WAIT_REBOOT_TIMEOUT_ERROR";
-                            status.message.value = "[TPE Installation] : Waiting for TPE to start timeout. Please check the connection between ThingsPro Proxy and the target unit.";
+                            status.message.value = "[TPE Installation] : Waiting for TPE to start timeout. Please check the connection between this program and the target unit.";
                         }
                     }
                 }

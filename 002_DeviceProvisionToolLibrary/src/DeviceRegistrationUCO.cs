@@ -23,10 +23,6 @@ namespace DeviceProvisionToolLibrary
         /// </summary>
         public string folderName { get; set; }
 
-        public int deviceCount { get; set; }
-
-        public int jobDeviceCount { get; set; }
-
         public List<int> deviceIndexList { get; set; }
 
         /// <summary>
@@ -37,22 +33,11 @@ namespace DeviceProvisionToolLibrary
         {
             this.jobStatus = jobStatus;
             this.cloudService = cloudService;
-            deviceCount = jobStatus.deviceOperationStatusList.Count;
-            jobDeviceCount = deviceIpList.Count;
-            deviceIndexList = new List<int>();
-            for (int i = 0; i < jobDeviceCount; i++)
+            deviceIndexList = JobUCO.SetStepPending(jobStatus, deviceIpList, status =>
             {
-                for (int j = 0; j < deviceCount; j++)
-                {
-                    if (jobStatus.deviceOperationStatusList[j].overallStatus == "failed")
-                        continue;
-                    if (!deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
-                        continue;
-                    jobStatus.deviceOperationStatusList[j].registrationStatus = "pending";
-                    jobStatus.deviceOperationStatusList[j].latestUpdatedTime = DateTime.UtcNow.ToString("o");
-                    deviceIndexList.Add(j);
-                }
-            }
+                status.registrationStatus = "pending";
+                return true;
+            });
         }
 
         /// <summary>
@@ -63,33 +48,9 @@ namespace DeviceProvisionToolLibrary
         public void RegisterDevices(string folderName)
         {
             this.folderName = folderName;
-            List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();
-            while (true)
-            {
-                bool allFinish = true;
-                for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
-                {
-                    DeviceOperationStatusList newDeviceOperationStatus = jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]];
-                    if (!newDeviceOperationStatus.registrationStatus.Equals("pending"))
-                        continue;
-                    if (!JobUCO.GetStatus(newDeviceOperationStatus.tpeInstallationStatus) ||
-                        !JobUCO.GetStatus(newDeviceOperationStatus.softwareUpgradeStatus) ||
-                        !JobUCO.GetStatus(newDeviceOperationStatus.configurationStatus))
-                    {
-                        allFinish = false;
-                        continue;
-                    }
-                    // The worker sets "running" itself; it is set here too so the next poll does
-                    // not start a second worker for the same device.
-                    newDeviceOperationStatus.registrationStatus = "running";
-                    BackgroundWorker backgroundWorker = new BackgroundWorker();
-                    backgroundWorker.DoWork += new DoWorkEventHandler(BGW_Registration);
-                    backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
-                    backgroundWorkers.Add(backgroundWorker);
-                }
-                if (allFinish) { break; }
-                Thread.Sleep(5000);
-            }
+            JobUCO.RunStep(jobStatus, deviceIndexList, status => status.registrationStatus, status => status.registrationStatus = "running",
+                status => JobUCO.GetStatus(status.tpeInstallationStatus) && JobUCO.GetStatus(status.softwareUpgradeStatus) &&
+                    JobUCO.GetStatus(status.configurationStatus), new DoWorkEventHandler(BGW_Registration));
         }
 
         /// <summary>

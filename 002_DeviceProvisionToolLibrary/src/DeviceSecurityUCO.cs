@@ -40,10 +40,6 @@ namespace DeviceProvisionToolLibrary
 
         public Security security { get; set; }
 
-        public int deviceCount { get; set; }
-
-        public int jobDeviceCount { get; set; }
-
         public List<int> deviceIndexList { get; set; }
 
         /// <summary>
@@ -54,22 +50,11 @@ namespace DeviceProvisionToolLibrary
         {
             this.jobStatus = jobStatus;
             this.security = security;
-            deviceCount = jobStatus.deviceOperationStatusList.Count;
-            jobDeviceCount = deviceIpList.Count;
-            deviceIndexList = new List<int>();
-            for (int i = 0; i < jobDeviceCount; i++)
+            deviceIndexList = JobUCO.SetStepPending(jobStatus, deviceIpList, status =>
             {
-                for (int j = 0; j < deviceCount; j++)
-                {
-                    if (jobStatus.deviceOperationStatusList[j].overallStatus == "failed")
-                        continue;
-                    if (!deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
-                        continue;
-                    jobStatus.deviceOperationStatusList[j].securityStatus = "pending";
-                    jobStatus.deviceOperationStatusList[j].latestUpdatedTime = DateTime.UtcNow.ToString("o");
-                    deviceIndexList.Add(j);
-                }
-            }
+                status.securityStatus = "pending";
+                return true;
+            });
         }
 
         /// <summary>
@@ -78,35 +63,10 @@ namespace DeviceProvisionToolLibrary
         /// </summary>
         public void SetSecurity()
         {
-            List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();
-            while (true)
-            {
-                bool allFinish = true;
-                for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
-                {
-                    DeviceOperationStatusList newDeviceOperationStatus = jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]];
-                    if (!newDeviceOperationStatus.securityStatus.Equals("pending"))
-                        continue;
-                    if (!JobUCO.GetStatus(newDeviceOperationStatus.tpeInstallationStatus) ||
-                        !JobUCO.GetStatus(newDeviceOperationStatus.softwareUpgradeStatus) ||
-                        !JobUCO.GetStatus(newDeviceOperationStatus.configurationStatus) ||
-                        !JobUCO.GetStatus(newDeviceOperationStatus.registrationStatus) ||
-                        !JobUCO.GetStatus(newDeviceOperationStatus.linuxCommandStatus))
-                    {
-                        allFinish = false;
-                        continue;
-                    }
-                    // The worker sets "running" itself; it is set here too so the next poll does
-                    // not start a second worker for the same device.
-                    newDeviceOperationStatus.securityStatus = "running";
-                    BackgroundWorker backgroundWorker = new BackgroundWorker();
-                    backgroundWorker.DoWork += new DoWorkEventHandler(BGW_Security);
-                    backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
-                    backgroundWorkers.Add(backgroundWorker);
-                }
-                if (allFinish) { break; }
-                Thread.Sleep(5000);
-            }
+            JobUCO.RunStep(jobStatus, deviceIndexList, status => status.securityStatus, status => status.securityStatus = "running",
+                status => JobUCO.GetStatus(status.tpeInstallationStatus) && JobUCO.GetStatus(status.softwareUpgradeStatus) &&
+                    JobUCO.GetStatus(status.configurationStatus) && JobUCO.GetStatus(status.registrationStatus) &&
+                    JobUCO.GetStatus(status.linuxCommandStatus), new DoWorkEventHandler(BGW_Security));
         }
 
         /// <summary>

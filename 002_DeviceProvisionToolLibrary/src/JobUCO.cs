@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace DeviceProvisionToolLibrary
@@ -177,6 +178,60 @@ namespace DeviceProvisionToolLibrary
                 {
                     CheckStatusSetLed(ref deviceOperationStatus, Setting.deviceLogin);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The step of a plan for the job's devices (their addresses in deviceIpList): each status
+        /// entry that has not failed and that takeStep sets "pending" (it returns whether the
+        /// device takes the step) gets a fresh update time; their indexes come back.
+        /// </summary>
+        public static List<int> SetStepPending(JobStatus jobStatus, List<string> deviceIpList, Func<DeviceOperationStatusList, bool> takeStep)
+        {
+            List<int> deviceIndexList = new List<int>();
+            foreach (string ip in deviceIpList)
+            {
+                for (int j = 0; j < jobStatus.deviceOperationStatusList.Count; j++)
+                {
+                    DeviceOperationStatusList deviceOperationStatus = jobStatus.deviceOperationStatusList[j];
+                    if (deviceOperationStatus.overallStatus == "failed" || !ip.Equals(deviceOperationStatus.ipAddress) || !takeStep(deviceOperationStatus))
+                        continue;
+                    deviceOperationStatus.latestUpdatedTime = DateTime.UtcNow.ToString("o");
+                    deviceIndexList.Add(j);
+                }
+            }
+            return deviceIndexList;
+        }
+
+        /// <summary>
+        /// Polls every 5 seconds and starts the worker (argument: the index in the job status) for
+        /// each device whose step is still pending once earlierStepsFinished says so, marking it
+        /// "running" so that the next poll does not start it again; returns when no device is
+        /// still pending.
+        /// </summary>
+        public static void RunStep(JobStatus jobStatus, List<int> deviceIndexList, Func<DeviceOperationStatusList, string> step,
+            Action<DeviceOperationStatusList> setRunning, Func<DeviceOperationStatusList, bool> earlierStepsFinished, DoWorkEventHandler worker)
+        {
+            while (true)
+            {
+                bool allFinish = true;
+                foreach (int deviceIndex in deviceIndexList)
+                {
+                    DeviceOperationStatusList deviceOperationStatus = jobStatus.deviceOperationStatusList[deviceIndex];
+                    if (!step(deviceOperationStatus).Equals("pending"))
+                        continue;
+                    if (!earlierStepsFinished(deviceOperationStatus))
+                    {
+                        allFinish = false;
+                        continue;
+                    }
+                    setRunning(deviceOperationStatus);
+                    BackgroundWorker backgroundWorker = new BackgroundWorker();
+                    backgroundWorker.DoWork += worker;
+                    backgroundWorker.RunWorkerAsync(deviceIndex);
+                }
+                if (allFinish) { break; }
+                Thread.Sleep(5000);
             }
         }
 

@@ -108,10 +108,6 @@ namespace DeviceProvisionToolLibrary
 
         public string folderName { get; set; }
 
-        public int deviceCount { get; set; }
-
-        public int jobDeviceCount { get; set; }
-
         public List<int> deviceIndexList { get; set; }
 
         public SoftwareUpgradeUCO()
@@ -126,22 +122,11 @@ namespace DeviceProvisionToolLibrary
         {
             this.jobStatus = jobStatus;
             this.softwareUpgrade = softwareUpgrade;
-            deviceCount = jobStatus.deviceOperationStatusList.Count;
-            jobDeviceCount = deviceIpList.Count;
-            deviceIndexList = new List<int>();
-            for (int i = 0; i < jobDeviceCount; i++)
+            deviceIndexList = JobUCO.SetStepPending(jobStatus, deviceIpList, status =>
             {
-                for (int j = 0; j < deviceCount; j++)
-                {
-                    if (jobStatus.deviceOperationStatusList[j].overallStatus == "failed")
-                        continue;
-                    if (!deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
-                        continue;
-                    jobStatus.deviceOperationStatusList[j].softwareUpgradeStatus = "pending";
-                    jobStatus.deviceOperationStatusList[j].latestUpdatedTime = DateTime.UtcNow.ToString("o");
-                    deviceIndexList.Add(j);
-                }
-            }
+                status.softwareUpgradeStatus = "pending";
+                return true;
+            });
         }
 
         /// <summary>
@@ -151,31 +136,8 @@ namespace DeviceProvisionToolLibrary
         public void UpgradeSoftware(string folderName)
         {
             this.folderName = folderName;
-            List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();
-            while (true)
-            {
-                bool allFinish = true;
-                for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
-                {
-                    DeviceOperationStatusList newDeviceOperationStatus = jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]];
-                    if (!newDeviceOperationStatus.softwareUpgradeStatus.Equals("pending"))
-                        continue;
-                    if (!JobUCO.GetStatus(newDeviceOperationStatus.tpeInstallationStatus))
-                    {
-                        allFinish = false;
-                        continue;
-                    }
-                    // The worker sets "running" itself; it is set here too so the next poll does
-                    // not start a second worker for the same device.
-                    newDeviceOperationStatus.softwareUpgradeStatus = "running";
-                    BackgroundWorker backgroundWorker = new BackgroundWorker();
-                    backgroundWorker.DoWork += new DoWorkEventHandler(BGW_SoftwareUpgrade);
-                    backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
-                    backgroundWorkers.Add(backgroundWorker);
-                }
-                if (allFinish) { break; }
-                Thread.Sleep(5000);
-            }
+            JobUCO.RunStep(jobStatus, deviceIndexList, status => status.softwareUpgradeStatus, status => status.softwareUpgradeStatus = "running",
+                status => JobUCO.GetStatus(status.tpeInstallationStatus), new DoWorkEventHandler(BGW_SoftwareUpgrade));
         }
 
         /// <summary>

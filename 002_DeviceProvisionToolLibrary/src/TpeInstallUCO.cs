@@ -75,10 +75,6 @@ namespace DeviceProvisionToolLibrary
         /// </summary>
         public string filepath { get; set; }
 
-        public int deviceCount { get; set; }
-
-        public int jobDeviceCount { get; set; }
-
         public List<int> deviceIndexList { get; set; }
 
         /// <summary>
@@ -90,24 +86,13 @@ namespace DeviceProvisionToolLibrary
         {
             this.jobStatus = jobStatus;
             this.tpeInstallation = tpeInstallation;
-            deviceCount = jobStatus.deviceOperationStatusList.Count;
-            jobDeviceCount = deviceIpList.Count;
-            deviceIndexList = new List<int>();
-            for (int i = 0; i < jobDeviceCount; i++)
+            deviceIndexList = JobUCO.SetStepPending(jobStatus, deviceIpList, status =>
             {
-                for (int j = 0; j < deviceCount; j++)
-                {
-                    if (jobStatus.deviceOperationStatusList[j].overallStatus == "failed")
-                        continue;
-                    if (!deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
-                        continue;
-                    if (!string.IsNullOrEmpty(jobStatus.deviceOperationStatusList[j].softwareVersion))
-                        continue;
-                    jobStatus.deviceOperationStatusList[j].tpeInstallationStatus = "pending";
-                    jobStatus.deviceOperationStatusList[j].latestUpdatedTime = DateTime.UtcNow.ToString("o");
-                    deviceIndexList.Add(j);
-                }
-            }
+                if (!string.IsNullOrEmpty(status.softwareVersion))
+                    return false;
+                status.tpeInstallationStatus = "pending";
+                return true;
+            });
         }
 
         /// <summary>
@@ -131,17 +116,9 @@ namespace DeviceProvisionToolLibrary
                 }
                 return;
             }
-            List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();
-            for (int deviceIndex = 0; deviceIndex < deviceIndexList.Count; deviceIndex++)
-            {
-                if (!jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]].tpeInstallationStatus.Equals("pending"))
-                    continue;
-                jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]].tpeInstallationStatus = "running";
-                BackgroundWorker backgroundWorker = new BackgroundWorker();
-                backgroundWorker.DoWork += new DoWorkEventHandler(BGW_TpeInstall);
-                backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
-                backgroundWorkers.Add(backgroundWorker);
-            }
+            // The first step: nothing to wait for.
+            JobUCO.RunStep(jobStatus, deviceIndexList, status => status.tpeInstallationStatus, status => status.tpeInstallationStatus = "running",
+                status => true, new DoWorkEventHandler(BGW_TpeInstall));
         }
 
         /// <summary>

@@ -48,12 +48,15 @@ namespace DeviceProvisionTool.Tests
         [Fact]
         public async Task ScanWithPlatforms_GivesTheDevices_AndThisHostsPlatformNeighbours()
         {
+            long logStart = UpdateTests.LogLength();
             (HttpStatusCode status, JToken scan) = await Send(HttpMethod.Post, "/api/v1/utility/device",
                 "{\"tpeDeviceAccount\":" + Account + ",\"platformAccount\":{\"userName\":\"selmeria\",\"password\":\"selmeria\"}}");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(3, scan["data"]["tpeDevices"].Count());
             // No neighbour of this machine carries a platform's MAC prefix: ndp lists none.
             Assert.Empty(scan["data"]["platformDevices"]);
+            // The platform scan read ndp's neighbour list (it logs their count only then).
+            Assert.Contains("Count=", UpdateTests.LogSince(logStart));
             Assert.Equal(3, Setting.deviceList.Count);
         }
 

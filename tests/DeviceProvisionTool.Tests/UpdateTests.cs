@@ -72,9 +72,9 @@ namespace DeviceProvisionTool.Tests
             return JToken.Parse(body);
         }
 
-        private static long LogLength() => File.Exists(Setting.logger.LogPath) ? new FileInfo(Setting.logger.LogPath).Length : 0;
+        internal static long LogLength() => File.Exists(Setting.logger.LogPath) ? new FileInfo(Setting.logger.LogPath).Length : 0;
 
-        private static string LogSince(long start)
+        internal static string LogSince(long start)
         {
             using (var stream = new FileStream(Setting.logger.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream))
@@ -176,8 +176,8 @@ namespace DeviceProvisionTool.Tests
         {
             await Post("/api/v1/utility/general/updateModelList");
             Assert.True(JToken.DeepEquals(JObject.Parse(repositoryData)["models"], Settings()["data"]["models"]));
-            Assert.Equal(new[] { "AIG-301", "AIG-302", "GW-200", "GW-210" }, Setting.supportedModelsList);
-            JToken versions = await GetJson("/api/v1/utility/general/tpeSupport/AIG-302");
+            Assert.Equal(new[] { "AIG-301", "GW-300", "GW-200", "GW-210" }, Setting.supportedModelsList);
+            JToken versions = await GetJson("/api/v1/utility/general/tpeSupport/GW-300");
             Assert.Equal(new[] { "2.2.0", "2.3.0", "2.4.0" }, versions["data"].ToObject<string[]>());
             JToken capability = await GetJson("/api/v1/utility/plan/capability");
             Assert.Contains(capability["data"], m => (string)m["model"] == "GW-210" && (string)m["supportMode"] == "platform");
@@ -187,7 +187,7 @@ namespace DeviceProvisionTool.Tests
             WriteRepository(r => r["down"] = true);
             await Post("/api/v1/utility/general/updateModelList");
             Assert.Equal(local, Settings()["data"]["models"].ToString());
-            await GetJson("/api/v1/utility/general/tpeSupport/AIG-302", HttpStatusCode.BadRequest);
+            await GetJson("/api/v1/utility/general/tpeSupport/GW-300", HttpStatusCode.BadRequest);
             Assert.Equal(2, ((JArray)(await GetJson("/api/v1/utility/plan/capability"))["data"]).Count);
         }
     }

@@ -256,7 +256,9 @@ namespace DeviceProvisionToolLibrary
                 try
                 {
                     zip[PlanJsonName].ExtractWithPassword(planJson, password);
-                    smartPlan = JsonConvert.DeserializeObject<SmartPlan>(Encoding.UTF8.GetString(planJson.ToArray()));
+                    // Read with the serializer the replies are written with, so that each cloud
+                    // service's "post" is a JsonElement it writes back as it is.
+                    smartPlan = System.Text.Json.JsonSerializer.Deserialize<SmartPlan>(planJson.ToArray());
                     zip.Password = password;
                     zip.ExtractAll(Setting.loadPlanPath + "plan_" + smartPlan.planId, ExtractExistingFileAction.OverwriteSilently);
                 }
@@ -388,7 +390,7 @@ namespace DeviceProvisionToolLibrary
 
         public static PlanList GetPlanList()
         {
-            List<string> names = Directory.GetDirectories(Setting.savePath).SelectMany(Directory.GetFiles).Select(Path.GetFileName).ToList();
+            List<string> names = FileController.GetDirectories(Setting.savePath).Cast<string>().SelectMany(Directory.GetFiles).Select(Path.GetFileName).ToList();
             return new PlanList { count = names.Count, data = names };
         }
 

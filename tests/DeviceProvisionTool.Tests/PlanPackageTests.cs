@@ -17,6 +17,7 @@ namespace DeviceProvisionTool.Tests
     {
         private const string Plan = "/api/v1/utility/plan";
         private const string Password = "Plan#Secret1";
+        private const string DlmPost = "{\"email\":\"provisioner@example.com\",\"password\":\"Dlm@2026\",\"enableAutoConnect\":true,\"reconnectInterval\":60,\"projectName\":\"Factory A\"}";
         private readonly HttpClient client;
         private readonly string planName = "plan-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
@@ -54,7 +55,7 @@ namespace DeviceProvisionTool.Tests
                 { new StringContent("{\"enable\":false,\"installationVersion\":\"\",\"tpeLocalFileName\":\"\"}"), "tpeInstallation" },
                 { new StringContent("{\"enable\":false,\"auto\":false,\"isLocal\":true,\"url\":\"\",\"softwareUpgradeFileName\":\"\"}"), "softwareUpgrade" },
                 { new StringContent("{\"enable\":true,\"password\":\"cfg\",\"configurationFileName\":\"config.tar.gz\"}"), "configuration" },
-                { new StringContent("{\"enable\":false,\"serviceType\":\"\",\"cloudServiceList\":[]}"), "cloudService" },
+                { new StringContent("{\"enable\":false,\"serviceType\":\"\",\"cloudServiceList\":[{\"serviceType\":\"dlm\",\"post\":" + DlmPost + "}]}"), "cloudService" },
                 { new StringContent("{\"enable\":true,\"timeout\":60,\"linuxCommandFileName\":\"script.sh\"}"), "linuxCommand" },
                 { new StringContent("{\"disableProvisionService\":false,\"newPassword\":\"\"}"), "security" },
                 { new StringContent("{\"planName\":\"" + planName + "\",\"password\":\"" + Password + "\"}"), "planProtection" },
@@ -106,6 +107,10 @@ namespace DeviceProvisionTool.Tests
             JToken list = await Read(await client.GetAsync(Plan));
             Assert.Contains(planName, list["data"].ToObject<string[]>());
             Assert.Equal(list["data"].Count(), (int)list["count"]);
+
+            // A scan removes the created plans; the list is then empty, not an error.
+            await Read(await client.PostAsync("/api/v1/utility/device", FoundationTests.Json("{\"tpeDeviceAccount\":" + ScanningTests.Account + "}")));
+            Assert.Equal(0, (int)(await Read(await client.GetAsync(Plan)))["count"]);
         }
 
         [Fact]
@@ -150,6 +155,7 @@ namespace DeviceProvisionTool.Tests
             JToken loaded = await Read(await Load(await Download(planId), Password));
             JToken overview = await Read(await client.GetAsync(Plan + "/" + planId + "/overview"));
             Assert.True(JToken.DeepEquals(loaded, overview));
+            Assert.True(JToken.DeepEquals(JToken.Parse(DlmPost), overview["data"]["cloudService"]["cloudServiceList"][0]["post"]));
 
             Setting.deviceList = new List<DeviceInfo>
             {

@@ -205,7 +205,7 @@ namespace DeviceProvisionToolLibrary
 
         /// <summary>
         /// Polls every 5 seconds and starts the worker (argument: the index in the job status) for
-        /// each device whose step is still pending once earlierStepsFinished says so, marking it
+        /// each device whose step is still pending after earlierStepsFinished says so, marking it
         /// "running" so that the next poll does not start it again; returns when no device is
         /// still pending.
         /// </summary>
@@ -225,6 +225,9 @@ namespace DeviceProvisionToolLibrary
                         allFinish = false;
                         continue;
                     }
+                    // earlierStepsFinished carries out a stop, which may have skipped this step.
+                    if (!step(deviceOperationStatus).Equals("pending"))
+                        continue;
                     setRunning(deviceOperationStatus);
                     BackgroundWorker backgroundWorker = new BackgroundWorker();
                     backgroundWorker.DoWork += worker;

@@ -169,6 +169,22 @@ namespace DeviceProvisionTool.Tests
         }
 
         [Fact]
+        public async Task LinuxCommandOutput_DownloadsAsPlanIdAndSerialNumber_NoOutputIs400()
+        {
+            // SSH reaches no device here: the output is written as LinuxCommandUCO writes it after a run.
+            string planId = Guid.NewGuid().ToString(), folder = Path.Combine(Setting.loadPlanPath, "linuxCommand_" + planId);
+            FileController.CreateDirectory(folder);
+            new ExportCSV(folder, planId, "TAIGB1000001").WriteToTxt("hello from the device");
+            HttpResponseMessage response = await client.GetAsync("/api/v1/utility/linux-command/" + planId + "?serialNumber=TAIGB1000001");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(planId + "_TAIGB1000001.txt", response.Content.Headers.ContentDisposition.FileName);
+            Assert.Equal("hello from the device", (await response.Content.ReadAsStringAsync()).Trim());
+            (HttpStatusCode status, JToken error) = await Send(HttpMethod.Get, "/api/v1/utility/linux-command/" + planId + "?serialNumber=TGWB20000002");
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("EXPORT_LINUX_COMMAND_TXT_ERROR", (string)error["error"]["key"]);
+        }
+
+        [Fact]
         public async Task LinuxCommandJob_DeviceWithoutSoftwareVersion_FailsAsBelowTheSupportedVersion()
         {
             // Its account differs from the scan's, so the scan read no software version.

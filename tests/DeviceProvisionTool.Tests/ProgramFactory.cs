@@ -15,6 +15,10 @@ namespace DeviceProvisionTool.Tests
     {
         public ProgramFactory()
         {
+            // The program's steps block pool threads (background workers, synchronous device calls)
+            // beside the test host's own: without spare threads, a device login can wait past its
+            // 3 s timeout on a two-core machine.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
             ResetSettings();
         }
 

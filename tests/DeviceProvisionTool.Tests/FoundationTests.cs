@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using DeviceProvisionToolLibrary;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -45,6 +46,8 @@ namespace DeviceProvisionTool.Tests
             foreach (string route in new[] { "/api/v1/utility/general", "/api/v1/utility/device/tpe", "/api/v1/utility/plan/capability", "/api/v1/utility/job/{planId}", "/api/v1/utility/configuration", "/api/v1/utility/linux-command", "/api/v1/utility/tpp-upgrade/message" })
                 Assert.Contains("\"" + route + "\"", swagger);
             Assert.Contains(messages, m => m.Contains("ServiceA is starting."));
+            HttpClient named = logged.Services.GetRequiredService<IHttpClientFactory>().CreateClient("AspDotNetWebServer");
+            Assert.Equal("https://localhost:5001/", named.BaseAddress.ToString());
 
             // No plan is loaded, so the review route fails outside its own error handling.
             Setting.PlanContent = new PlanContent();

@@ -35,13 +35,11 @@ namespace StaticFilesSample
             services.AddDirectoryBrowser();
             services.AddHttpClient("AspDotNetWebServer", c =>
             {
-                c.BaseAddress = new System.Uri("https://*:5001/");
+                c.BaseAddress = new System.Uri("https://localhost:5001/");
             })
             .ConfigurePrimaryHttpMessageHandler(h =>
             {
                 var handler = new HttpClientHandler();
-                handler.ServerCertificateCustomValidationCallback =
-                    HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
                 return handler;
             });
         }

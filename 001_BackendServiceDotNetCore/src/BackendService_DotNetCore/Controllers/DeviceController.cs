@@ -122,6 +122,7 @@ namespace BackendService_DotNetCore.Controllers
                     Setting.logger.LogEvent("Add device: device is null");
                     Setting.errorData.error.key = "ADD_DEVICE_IS_NULL";
                     Setting.errorData.error.message = "Add device: device is null";
+                    Setting.errorData.error.exception = null;
                     return StatusCode(404, Setting.errorData);
                 }
                 

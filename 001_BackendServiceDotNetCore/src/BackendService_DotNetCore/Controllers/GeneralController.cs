@@ -109,6 +109,7 @@ namespace BackendService_DotNetCore.Controllers
                     Setting.logger.LogEvent("Get Model TPE Support Version: Unknown Error");
                     Setting.errorData.error.key = "GET_MODEL_TPE_SUPPORT_VERSION_UNKNOWN_ERROR";
                     Setting.errorData.error.message = "Get Model TPE Support Version: Unknown Error";
+                    Setting.errorData.error.exception = null;
                     return StatusCode(400, Setting.errorData);
                 }
             }

@@ -72,6 +72,8 @@ namespace DeviceProvisionToolLibrary
                 catch (Exception ex)
                 {
                     Setting.logger.LogEvent("Download new package fail : {0}", ex);
+                    if (Directory.Exists(zipFileFolder))
+                        Directory.Delete(zipFileFolder, true);
                     result = false;
                 }
 
@@ -154,7 +156,7 @@ namespace DeviceProvisionToolLibrary
                 {
                     EligibleDeviceRoot eligibleDevice = GetEligibleDeviceUCO.ReadConfig();
                     temp = eligibleDevice.data.DLM;
-                    environment = eligibleDevice.data.DLM;
+                    environment = eligibleDevice.data.DLM ?? "prod";
                 }
 
                 getTimes = getTimes + 1;
@@ -230,7 +232,7 @@ namespace DeviceProvisionToolLibrary
 
         public static void RunArgument(string filename, string arguments)
         {
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = filename;
             p.StartInfo.Arguments = arguments;
             p.StartInfo.UseShellExecute = true;
@@ -250,7 +252,7 @@ namespace DeviceProvisionToolLibrary
             var path1 = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
             //Aug 09, 2020 14:13:08
             var month = DateTime.Now.ToString("MMMM", new System.Globalization.CultureInfo("en-us")).Substring(0, 3);
-            var restOfTimeString = DateTime.Now.ToString(" dd, yyyy HH:mm:ss");
+            var restOfTimeString = DateTime.Now.ToString(" dd, yyyy HH:mm:ss", new System.Globalization.CultureInfo("en-us"));
             var lastCheckedTime = month + restOfTimeString;
 
             eligibleDevice.data.lastCheckedTime = lastCheckedTime;
@@ -277,7 +279,7 @@ namespace DeviceProvisionToolLibrary
                 }
                 else
                 {
-                    tppUpgradeMessageData.type = "no-change";
+                    tppUpgradeMessageData.type = "up-to-date";
                     tppUpgradeMessageData.newVersion = string.Empty;
                 }
 
@@ -354,7 +356,7 @@ namespace DeviceProvisionToolLibrary
                 else
                 {
                     var nowDate = DateTime.Now;
-                    var checkedDate = Convert.ToDateTime(eligibleDevice.data.lastCheckedTime);
+                    var checkedDate = Convert.ToDateTime(eligibleDevice.data.lastCheckedTime, new System.Globalization.CultureInfo("en-us"));
                     TimeSpan timeSpan = nowDate - checkedDate;
                     int intDate = (int)timeSpan.TotalDays;
                     if (intDate > 7)

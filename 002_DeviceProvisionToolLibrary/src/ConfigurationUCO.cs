@@ -100,15 +100,14 @@ namespace DeviceProvisionToolLibrary
             deviceCount = jobStatus.deviceOperationStatusList.Count;
             jobDeviceCount = configurationOfJobs.deviceIpList.Count;
             deviceIndexList = new List<int>();
-            // Pairs each job IP with every non-failed status entry of the same address, so a
-            // device listed twice in the job is added to deviceIndexList twice and gets two
-            // workers.
+            // Pairs each job IP with every non-failed status entry of the same address; a device
+            // listed twice in the job is added to deviceIndexList once.
             for (int i = 0; i < jobDeviceCount; i++)
             {
                 for (int j = 0; j < deviceCount; j++)
                     if (jobStatus.deviceOperationStatusList[j].overallStatus != "failed")
                     {
-                        if (this.configurationOfJobs.deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress))
+                        if (this.configurationOfJobs.deviceIpList[i].Equals(jobStatus.deviceOperationStatusList[j].ipAddress) && !deviceIndexList.Contains(j))
                         {
                             // Marks the device "pending", the only status ImportConfiguration's
                             // polling loop will start a worker for.
@@ -633,6 +632,7 @@ namespace DeviceProvisionToolLibrary
                 // returned, or 0 when there is none, such as on a timeout.
                 statusCode = (firstResponse != null) ? (int)firstResponse.StatusCode : 0;
             }
+            firstResponse?.Close();
             return statusCode;
         }
 
@@ -645,10 +645,8 @@ namespace DeviceProvisionToolLibrary
         /// <param name="outStream"></param>
         static void SaveConfigurationFile(string fileName, out int returnStatus, HttpWebResponse firstResponse, out Stream outStream)
         {
-            // OpenWrite does not truncate, so an existing longer file keeps its trailing bytes
-            // after the new content.
             outStream = firstResponse.GetResponseStream();
-            using (Stream fileStream = System.IO.File.OpenWrite(fileName))
+            using (Stream fileStream = System.IO.File.Create(fileName))
             {
                 outStream.CopyTo(fileStream);
             }

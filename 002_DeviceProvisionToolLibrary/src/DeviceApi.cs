@@ -161,6 +161,7 @@ namespace DeviceProvisionToolLibrary
 
 
                 string strResponse = response.Content;
+                responseString = strResponse;
 
                 Debug.WriteLine("Response: {0}", strResponse);
                 statusCode = (int)response.StatusCode;

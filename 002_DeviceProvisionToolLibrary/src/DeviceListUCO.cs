@@ -34,7 +34,7 @@ namespace DeviceProvisionToolLibrary
             int statusCode = 0;
             int count = 0;
             // A 401 stops at once. Codes 0 and 500 are tried up to three times; any other code
-            // ends the loop after one try.
+            // ends the loop after one try. Only a 200 leaves the device unlocked.
             do
             {
                 string responseString = string.Empty;
@@ -58,6 +58,10 @@ namespace DeviceProvisionToolLibrary
                     deviceInfo.lockStatus = true;
                     count++;
                     Setting.logger.LogEvent(deviceInfo.ipv4Address + " " + deviceInfo.ipv6Address + " GetLogin statusCode=" + statusCode.ToString());
+                }
+                else
+                {
+                    deviceInfo.lockStatus = true;
                 }
                 if (count > 2)
                 {

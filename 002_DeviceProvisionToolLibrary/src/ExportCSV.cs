@@ -57,9 +57,9 @@ namespace DeviceProvisionToolLibrary
                     // A null item writes the header row; the columns of the data row must stay in
                     // this order.
                     if (item == null)
-                        sw.WriteLineAsync("Model Name,Serial No.,Software Version,TPEInstallStatus Status,SoftwareUpgrade Status,Configuration Status,Registration Status,Linux Command Status,Security Status,Status,IPv6,MAC Address,Last Updated Time");
+                        sw.WriteLine("Model Name,Serial No.,Software Version,TPEInstallStatus Status,SoftwareUpgrade Status,Configuration Status,Registration Status,Linux Command Status,Security Status,Status,IPv6,MAC Address,Last Updated Time");
                     else
-                        sw.WriteLineAsync(item.modelName + "," + item.serialNumber + "," + item.softwareVersion + "," + item.tpeInstallationStatus + "," + item.softwareUpgradeStatus + "," + item.configurationStatus + "," + item.registrationStatus + "," + item.linuxCommandStatus + "," + item.securityStatus + "," + item.overallStatus + "," + item.ipAddress + "," + item.macAddress + "," + item.latestUpdatedTime);
+                        sw.WriteLine(item.modelName + "," + item.serialNumber + "," + item.softwareVersion + "," + item.tpeInstallationStatus + "," + item.softwareUpgradeStatus + "," + item.configurationStatus + "," + item.registrationStatus + "," + item.linuxCommandStatus + "," + item.securityStatus + "," + item.overallStatus + "," + item.ipAddress + "," + item.macAddress + "," + item.latestUpdatedTime);
                     sw.Close();
                 }
             }
@@ -72,7 +72,7 @@ namespace DeviceProvisionToolLibrary
             {
                 using (StreamWriter sw = new StreamWriter(CsvPath, true))
                 {
-                    sw.WriteLineAsync(text);
+                    sw.WriteLine(text);
                     Thread.Sleep(100);
                 }
             }

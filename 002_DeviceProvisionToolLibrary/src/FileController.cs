@@ -54,6 +54,8 @@ namespace DeviceProvisionToolLibrary
             if(System.IO.Directory.Exists(path)){
                 if(recursive == true){
                     System.IO.Directory.Delete(path, true);
+                }else if(!System.IO.Directory.EnumerateFileSystemEntries(path).Any()){
+                    System.IO.Directory.Delete(path, false);
                 }else{
                     Console.WriteLine("Please delete the files or sub directory first!");
                 }
@@ -137,7 +139,7 @@ namespace DeviceProvisionToolLibrary
         {
             var filepath = path;
             var fileName = Path.GetFileName(filepath);
-            var desDirectoryPath = filepath.Substring(0, filepath.Length - fileName.Length - 1);
+            var desDirectoryPath = filepath.Substring(0, Math.Max(filepath.Length - fileName.Length - 1, 0));
             return desDirectoryPath;
         }
 
@@ -172,7 +174,7 @@ namespace DeviceProvisionToolLibrary
             string responseString = string.Empty;
 
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+            Certificates.Instance.GetCertificatesAutomatically();
             string serverUrl = string.Format("https://{0}", ipAddress);
             var restClient = new RestClient(serverUrl);
             var request = new RestRequest(api, Method.POST);

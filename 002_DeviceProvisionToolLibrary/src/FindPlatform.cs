@@ -30,15 +30,12 @@ namespace DeviceProvisionToolLibrary
             {
                 if (Setting.platformAccount == null)
                 {
-                    Setting.platformAccount = new PlatformAccount
-                    {
-                        userName = "selmeria",
-                        password = "selmeria"
-                    };
+                    // The settings JSON's default account.
+                    Setting.platformAccount = GetEligibleDeviceUCO.ReadConfig().data.platformAccount;
                 }
 
                 platformInfoList.Clear();
-                _newplatformInfoList.Clear();
+                _newplatformInfoList = new List<PlatformDevicesItem>();
                 _deviceCount = 0;
                 _deviceFinishCount = 0;
 
@@ -50,8 +47,7 @@ namespace DeviceProvisionToolLibrary
                     platformInfoList = tmp;
                 Setting.logger.LogEvent("Count=" + platformInfoList.Count);
 
-                _newplatformInfoList = GetPlatformInfo(ref platformInfoList);
-                platformInfoList = _newplatformInfoList;
+                platformInfoList = GetPlatformInfo(ref platformInfoList);
             }
            
         }
@@ -130,13 +126,14 @@ namespace DeviceProvisionToolLibrary
 
             }
             platformInfoList.Clear();
-            platformInfoList = _newplatformInfoList;
+            // A copy: a worker that is still running adds to the scan's own list.
+            lock (_Lock) platformInfoList = new List<PlatformDevicesItem>(_newplatformInfoList);
             for (int i = 0; i < platformInfoList.Count; i++)
             {
                 Setting.logger.LogEvent(platformInfoList[i].ipv6Address + " " + platformInfoList[i].modelName);
                 Console.WriteLine(platformInfoList[i].modelName);
             }
-                return _newplatformInfoList;
+                return platformInfoList;
         }
 
         public static void BGW_GetPlatformInfo(object sender, DoWorkEventArgs e)
@@ -158,7 +155,7 @@ namespace DeviceProvisionToolLibrary
 
                     shellStream.WriteLine("sudo su");
                     Thread.Sleep(500);
-                    shellStream.WriteLine("selmeria");
+                    shellStream.WriteLine(Setting.platformAccount.password);
                     result=shellStream.Expect(new Regex(@"[$#>]"), new TimeSpan(0, 0, 2));
 
 
@@ -386,7 +383,7 @@ namespace DeviceProvisionToolLibrary
                 }
                 catch (Exception exception)
                 {
-                    Setting.logger.LogEvent(platformDevices.ipv6Address + " connect break");
+                    Setting.logger.LogEvent(platformDevices.ipv6Address + " connect break: " + exception);
 
                     Console.WriteLine(platformDevices.ipv6Address + "connect break");
                 }
@@ -395,7 +392,7 @@ namespace DeviceProvisionToolLibrary
                 
             }
 
-            _deviceFinishCount++;
+            Interlocked.Increment(ref _deviceFinishCount);
 
         }
 
@@ -458,7 +455,7 @@ namespace DeviceProvisionToolLibrary
 
             if (Setting.isWindows)
             {
-                Process netsh = new Process();
+                using Process netsh = new Process();
                 netsh.StartInfo.FileName = "netsh";
                 netsh.StartInfo.Arguments = "interface ipv6 show neighbor";
                 netsh.StartInfo.UseShellExecute = false;
@@ -477,7 +474,7 @@ namespace DeviceProvisionToolLibrary
             else
             {
                 //ndp -an
-                Process ndp = new Process();
+                using Process ndp = new Process();
                 ndp.StartInfo.FileName = "ndp";
                 ndp.StartInfo.Arguments = "-an";
                 ndp.StartInfo.UseShellExecute = false;

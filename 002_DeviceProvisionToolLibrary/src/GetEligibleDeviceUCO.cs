@@ -26,6 +26,7 @@ namespace DeviceProvisionToolLibrary
         public string newPackageVersion { get; set; }
         public string tppVersion { get; set; }
         public bool closeStatus { get; set; }
+        public PlatformAccount platformAccount { get; set; }
     }
 
     /// <summary>

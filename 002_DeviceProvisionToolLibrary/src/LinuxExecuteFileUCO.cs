@@ -13,23 +13,19 @@ using System.ComponentModel;
 namespace DeviceProvisionToolLibrary
 {
     /// <summary>
-    /// Runs an uploaded file or tar.gz archive on a device over SSH under a timeout. The result and
-    /// the finish flag are static, so simultaneous calls from several device workers share and
-    /// overwrite one another's state.
+    /// Runs an uploaded file or tar.gz archive on a device over SSH under a timeout. Each call has
+    /// its own result, which stays -1 (failed) unless the worker finishes the run.
     /// </summary>
     public class LinuxExecuteFileUCO
     {
-        private static LinuxResponse linuxResponse = new LinuxResponse();
-        private static bool linuxfinish = false;
         public static LinuxResponse RunExecFileAsync(SCPParameter scpParameter, string filename, LinuxCommand newlinuxCommand)
         {
-            // Resets the shared finish flag, which the worker's completion handler sets again.
-            linuxfinish = false;
-            SshClient sshClient = new SshClient(scpParameter.ipv6Address, 22, scpParameter.username, scpParameter.password);
+            LinuxResponse linuxResponse = new LinuxResponse { exit = -1 };
+            using SshClient sshClient = new SshClient(scpParameter.ipv6Address, 22, scpParameter.username, scpParameter.password);
 
             sshClient.ConnectionInfo.Timeout = TimeSpan.FromSeconds(10.0);
             sshClient.Connect();
-            ShellStream shellStreamSSH = sshClient.CreateShellStream("vt-100", 80, 60, 800, 600, 65536);
+            using ShellStream shellStreamSSH = sshClient.CreateShellStream("vt-100", 80, 60, 800, 600, 65536);
 
             string responseSSH = string.Empty;
 
@@ -43,9 +39,8 @@ namespace DeviceProvisionToolLibrary
 
 
             // - ex: receive filename: sample.tar.gz, use regular expressions to filter out "sample"
-            string textTura = "[/a-zA-Z_0-9-.+=@]*.tar.gz";
-            // The unescaped dot before "tar" matches any character, and the match may sit anywhere
-            // in the name, so a name like "a/b.tar.gz" yields "a/b" as the folder.
+            string textTura = @"[/a-zA-Z_0-9-.+=@]*\.tar\.gz$";
+            // A name like "a/b.tar.gz" yields "a/b" as the folder.
             Regex regex = new Regex(textTura);
 
             // regex.Match(filename) ; filename = sample.tar.gz
@@ -92,13 +87,15 @@ namespace DeviceProvisionToolLibrary
             genericlist.Add(sshClient);
             genericlist.Add(scpParameter.password);
             genericlist.Add(newlinuxCommand);
+            genericlist.Add(linuxResponse);
             
             backgroundWorker.RunWorkerAsync(genericlist);
             
             int j = 0;
             // Polls once a second; after timeout + 1 seconds it asks the worker to cancel. Nothing
-            // in ExecuteFile_DoWork reads the cancellation flag, so the worker keeps running.
-            while (!linuxfinish)
+            // in ExecuteFile_DoWork reads the cancellation flag, so the worker keeps running, on a
+            // result that this call no longer returns.
+            while (backgroundWorker.IsBusy)
             {
                 Thread.Sleep(1000);
                 j++;
@@ -109,13 +106,13 @@ namespace DeviceProvisionToolLibrary
                 }
             }
 
-            if (!linuxfinish || linuxResponse.exit != 0)
+            if (backgroundWorker.IsBusy || linuxResponse.exit != 0)
             {
                 // A timeout overrides any exit code with -100, which LinuxCommandUCO reports as a
                 // timeout.
                 if (j > newlinuxCommand.timeout)
                 {
-                    linuxResponse.exit = -100;
+                    linuxResponse = new LinuxResponse { exit = -100 };
                 }
                 // failed
             }
@@ -140,17 +137,12 @@ namespace DeviceProvisionToolLibrary
         /// Makes the file executable and runs it with sudo, feeding the password on stdin. Any
         /// failure leaves exit at -1, and an exception whose text contains "Timeout" sets -100.
         /// </summary>
-        private static LinuxResponse ExecuteFileAsync(string fileName, SshClient sshClient, string password, LinuxCommand newlinuxCommand)
+        private static LinuxResponse ExecuteFileAsync(string fileName, SshClient sshClient, string password, LinuxCommand newlinuxCommand, LinuxResponse linuxResponse)
         {
             //    fileName = "test.sh"
             sshClient.RunCommand("chmod +x " + ShellQuote(fileName));
-            sshClient.RunCommand("test -x " + ShellQuote(fileName));
-            // Each RunCommand opens its own channel, so "echo $?" reports the exit status of
-            // echo's own fresh shell, not that of the preceding test.
-            SshCommand response = sshClient.RunCommand("echo $?");
-            // int.Parse throws FormatException if the echo output is not a number; that happens
-            // outside the try below.
-            int upgradeResult = int.Parse(response.Result);
+            SshCommand response = sshClient.RunCommand("test -x " + ShellQuote(fileName));
+            int upgradeResult = response.ExitStatus;
 
             linuxResponse.exit = -1;
 
@@ -235,7 +227,7 @@ namespace DeviceProvisionToolLibrary
 
         /// <summary>
         /// Unpacks the list built in RunExecFileAsync, in the order file name, SSH client,
-        /// password, command settings; the result is stored in the shared static response.
+        /// password, command settings, the call's result, where the outcome is stored.
         /// </summary>
         public static void ExecuteFile_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -245,16 +237,14 @@ namespace DeviceProvisionToolLibrary
             SshClient sshClient = (SshClient)genericlist[1];
             string password = (string)genericlist[2];
             LinuxCommand newlinuxCommand = (LinuxCommand)genericlist[3];
-            ExecuteFileAsync(fileNameAfterCompress, sshClient, password, newlinuxCommand);
+            ExecuteFileAsync(fileNameAfterCompress, sshClient, password, newlinuxCommand, (LinuxResponse)genericlist[4]);
         }
 
         /// <summary>
-        /// Raised when the worker ends, normally or by exception, and releases the polling loop in
-        /// RunExecFileAsync.
+        /// Raised when the worker ends, normally or by exception.
         /// </summary>
         public static void ExecuteFile_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            linuxfinish = true;
             Console.WriteLine("linux Done now...");
             Setting.logger.LogEvent("linux Done now...");
         }

@@ -30,15 +30,16 @@ namespace DeviceProvisionToolLibrary
 
             try
             {
-                // format log path
-                if (string.IsNullOrEmpty(LogPath))
+                // format log path: without a set path, the day's file
+                string path = LogPath;
+                if (string.IsNullOrEmpty(path))
                 {
-                    LogPath = string.Format("{0}\\{0:yyyy}\\{0:MM}\\{0:yyyy-MM-dd}.txt", AppDomain.CurrentDomain.BaseDirectory,
+                    path = string.Format("{0}\\{1:yyyy}\\{1:MM}\\{1:yyyy-MM-dd}.txt", AppDomain.CurrentDomain.BaseDirectory,
                         DateTime.Now);
                 }
 
                 // create directory on demand
-                var log = new FileInfo(LogPath);
+                var log = new FileInfo(path);
                 if (!log.Directory.Exists)
                 {
                     log.Directory.Create();
@@ -48,7 +49,7 @@ namespace DeviceProvisionToolLibrary
                 lock (LockFile)
                 {
                     using (
-                        var stream = new FileStream(LogPath, FileMode.Append, FileAccess.Write,
+                        var stream = new FileStream(path, FileMode.Append, FileAccess.Write,
                             FileShare.ReadWrite))
                     {
                         using (var buffer = new StreamWriter(stream))
@@ -67,7 +68,7 @@ namespace DeviceProvisionToolLibrary
         public void SetLogPath(string logPath)
         {
             System.Console.Write("Logger : SetLogPath");
-            this.logPath = logPath;
+            LogPath = logPath;
         }
 
         public void SetLogSize(int logSize)

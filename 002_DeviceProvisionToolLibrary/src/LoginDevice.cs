@@ -28,7 +28,6 @@ namespace DeviceProvisionToolLibrary
 
                 Certificates.Instance.GetCertificatesAutomatically();
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                ServicePointManager.ServerCertificateValidationCallback = delegate (object _sender, X509Certificate _certificate, X509Chain _chain, SslPolicyErrors _sslPolicyErrors) { return true; };
 
                 url = string.Format("https://{0}", ipAddress);
                 var options = new RestClient(url);

@@ -185,11 +185,13 @@ namespace DeviceProvisionToolLibrary
 
             } catch(Exception) {
                 // Both calls and the parsing of the response can throw, including a null
-                // authentication block. The message then holds a general retrieval error.
+                // authentication block. The message then holds a general retrieval error, and the
+                // settings are not applied.
                 message.key = "AZURE_GET_DEVICE_CONNECTION_STRING_ERROR";
                 message.value = "[Cloud Enrollment] Failed to retrieve the connection string.";
                 Debug.WriteLine("Retrieve the device connection string failed : {0}", statusCode);
                 Setting.logger.LogEvent("Failed to retrieve the connection string. : {0}", statusCode);
+                statusCode = 400;
             }
         }
 
@@ -305,7 +307,8 @@ namespace DeviceProvisionToolLibrary
 
         /// <summary>
         /// This method needs the hub-level connection string with registry rights, not the
-        /// per-device string. Any exception from creating the client maps to 403.
+        /// per-device string. Any exception from creating the client or removing the device maps to
+        /// 403.
         /// </summary>
         private int deleteDevice(string connectionString, string id)
         {
@@ -319,8 +322,8 @@ namespace DeviceProvisionToolLibrary
                 string deviceId = id;
 
                 // Finally, delete the device
-                registryManager.RemoveDeviceAsync(deviceId);
-                registryManager.CloseAsync();
+                registryManager.RemoveDeviceAsync(deviceId).GetAwaiter().GetResult();
+                registryManager.CloseAsync().GetAwaiter().GetResult();
                 status = 200;
             }
             catch (Exception)

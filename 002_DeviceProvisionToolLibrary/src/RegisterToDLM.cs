@@ -180,10 +180,10 @@ namespace DeviceProvisionToolLibrary
 
             await Task.Run(() =>
             {
-                // Only 200 or 204 from enrollment moves on to writing settings to the device; any
-                // other code leaves the message set inside RegisterDeviceToCloudServer.
+                // Only 200, 201 or 204 from enrollment moves on to writing settings to the device;
+                // any other code leaves the message set inside RegisterDeviceToCloudServer.
                 statusCode = RegisterDeviceToCloudServer();
-                if (statusCode == 200 || statusCode == 204)
+                if (statusCode == 200 || statusCode == 201 || statusCode == 204)
                 {
                     statusCode = ApplyCloudSettingsToDevice();
                     if (statusCode != 200 && statusCode != 201)
@@ -235,10 +235,10 @@ namespace DeviceProvisionToolLibrary
                 }
                 else
                 {
-                    // On other platforms environment is the DLM setting of the settings JSON.
+                    // On other platforms environment is the DLM setting of the settings JSON, else prod.
                     EligibleDeviceRoot uco = GetEligibleDeviceUCO.ReadConfig();
                     test = uco.data.DLM;
-                    environment = uco.data.DLM;
+                    environment = uco.data.DLM ?? "prod";
                 }
                 index++;
             }while (test == null && index < 3) ;
@@ -274,6 +274,7 @@ namespace DeviceProvisionToolLibrary
             }
             catch (Exception)
             {
+                statusCode = 400;
                 message.key = "DLM_PROJECTID_NULL";
                 message.value = "[Cloud Enrollment] Selmeria DLM Service: " + "Get DLM project Exception.";
                 Debug.WriteLine("Get DLM project Exception : {0}", responseString);
@@ -364,7 +365,7 @@ namespace DeviceProvisionToolLibrary
                 {
                     EligibleDeviceRoot uco = GetEligibleDeviceUCO.ReadConfig();
                     test = uco.data.DLM;
-                    environment = uco.data.DLM;
+                    environment = uco.data.DLM ?? "prod";
                 }
                 index++;
             } while (test == null && index < 3);

@@ -27,7 +27,7 @@ namespace DeviceProvisionToolLibrary
             object value = null;
             try
             {
-                RegistryKey Key = GetRegistryKey(keyPath);
+                using RegistryKey Key = GetRegistryKey(keyPath);
                 if (Key != null)
                     value = Key.GetValue(keyName);
             }

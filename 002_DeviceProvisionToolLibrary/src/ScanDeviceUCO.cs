@@ -16,16 +16,16 @@ namespace DeviceProvisionToolLibrary
 
         public static TpeAndPlatformList ScanTpeAndPlatformDevice()
         {
-            _tpeAndPlatformList =new TpeAndPlatformList
-            {
-                data = new TpeAndPlatformListData()
-                {
-                    tpeDevices = new List<DeviceInfo>(),
-                    platformDevices = new List<PlatformDevicesItem>()
-                }
-            };
             lock (_LockScan)
             {
+                _tpeAndPlatformList =new TpeAndPlatformList
+                {
+                    data = new TpeAndPlatformListData()
+                    {
+                        tpeDevices = new List<DeviceInfo>(),
+                        platformDevices = new List<PlatformDevicesItem>()
+                    }
+                };
                 Setting.logger.LogEvent("ScanTpeAndPlatformDevice Start");
                 _TpeScanfinish = false;
                 _PlatformScanfinish = false;
@@ -59,8 +59,8 @@ namespace DeviceProvisionToolLibrary
                 Setting.logger.LogEvent("Scan device List count : " + _tpeAndPlatformList.data.tpeDevices.Count);
                 Console.WriteLine("Scan platform List count : " + _tpeAndPlatformList.data.platformDevices.Count);
                 Setting.logger.LogEvent("Scan platform List count : " + _tpeAndPlatformList.data.platformDevices.Count);
+                return _tpeAndPlatformList;
             }
-            return _tpeAndPlatformList;
 		}
 
         public static void TPE_DoWork(object sender, DoWorkEventArgs e)

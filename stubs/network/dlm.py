@@ -102,4 +102,4 @@ def enroll(state, project, request):
                     'serialNumber': serial, 'modelName': device['modelName']}
         state['enrolments'][mac] = enrolled
     cert, key = certificate(enrolled['deviceId'])
-    return reply(200, {'data': {'deviceId': enrolled['deviceId'], 'enrollCert': cert, 'enrollPK': key}})
+    return reply(201, {'data': {'deviceId': enrolled['deviceId'], 'enrollCert': cert, 'enrollPK': key}})

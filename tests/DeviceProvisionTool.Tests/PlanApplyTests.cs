@@ -181,6 +181,7 @@ namespace DeviceProvisionTool.Tests
                         + "{\"serviceType\":\"aws\",\"post\":{\"enable\":true,\"endpoint\":\"example-ats.iot.eu-west-1.amazonaws.com\"}}]}",
                     ["security"] = "{\"disableProvisionService\":true,\"newPassword\":\"Line7#admin\"}"
                 };
+                long logStart = UpdateTests.LogLength();
                 (string planId, JToken job) = await ApplyPlan(sections, files, "00904E1A2B01", "00904E1A2B02");
 
                 // The configuration file is the AIG-301's: the GW-200 fails it and skips the rest.
@@ -205,6 +206,8 @@ namespace DeviceProvisionTool.Tests
                 Assert.Equal(200, status);
                 Assert.Contains(enrolled["data"], d => (string)d["mac"] == "00904E1A2B01");
                 Assert.DoesNotContain(enrolled["data"], d => (string)d["mac"] == "00904E1A2B02");
+                // The DLM answers the enrolment with 201, after which the settings reach the device.
+                Assert.Contains("UpdateDLMconfiguration = 200", UpdateTests.LogSince(logStart));
                 Assert.Equal(200, Execute(new DeviceApi(Hub, HubKeyName, HubKey), "GET", "/devices/TAIGB1000001_Dev?api-version=2018-06-30").Item1);
                 Assert.Equal(404, Execute(new DeviceApi(Hub, HubKeyName, HubKey), "GET", "/devices/TGWB20000002_Dev?api-version=2018-06-30").Item1);
 
@@ -223,7 +226,7 @@ namespace DeviceProvisionTool.Tests
         {
             // The first device is already enrolled in another DLM project; the second's IoT Edge id
             // is taken in the hub by a plain device.
-            Assert.Equal(200, Execute(new DeviceApi("prod", DlmAccount), "POST", "/api/v1/projects/" + FactoryA + "/enroll?mode=text",
+            Assert.Equal(201, Execute(new DeviceApi("prod", DlmAccount), "POST", "/api/v1/projects/" + FactoryA + "/enroll?mode=text",
                 "{\"mac\":\"00904E1A2B01\",\"modelName\":\"AIG-301\",\"serialNumber\":\"TAIGB1000001\"}").Item1);
             Execute(new DeviceApi(Hub, HubKeyName, HubKey), "PUT", "/devices/TGWB20000002?api-version=2018-06-30", "{\"deviceId\":\"TGWB20000002\",\"capabilities\":{\"iotEdge\":false}}");
             string connectionString = "HostName=" + Hub + ";SharedAccessKeyName=" + HubKeyName + ";SharedAccessKey=" + HubKey;
@@ -258,6 +261,21 @@ namespace DeviceProvisionTool.Tests
             Assert.Equal(404, deleted);
             string token = string.Empty;
             Assert.Equal(200, LoginDevice.GetLogin(Admin, (string)first["ipAddress"], "/api/v1/auth", ref token));
+        }
+
+        [Fact]
+        public async Task ApplyPlan_DlmEntryWithoutProjectName_FailsBeforeTheDevice()
+        {
+            var sections = new Dictionary<string, string>
+            {
+                ["cloudService"] = "{\"enable\":true,\"serviceType\":\"\",\"cloudServiceList\":["
+                    + "{\"serviceType\":\"dlm\",\"post\":{\"email\":\"provisioner@example.com\",\"password\":\"Dlm@2026\",\"enableAutoConnect\":true,\"reconnectInterval\":60}}]}"
+            };
+            (_, JToken job) = await ApplyPlan(sections, new Dictionary<string, string>(), "00904E1A2B01");
+
+            JToken device = Device(job, "TAIGB1000001");
+            Assert.Equal("none,none,none,failed,none,none,failed", Steps(device));
+            Assert.Equal("DLM_PROJECTID_NULL", (string)device["message"]["key"]);
         }
     }
 }

@@ -104,6 +104,12 @@ namespace DeviceProvisionTool.Tests
             data = Settings()["data"];
             Assert.Equal(new[] { "", "", "" }, new[] { (string)data["newPackageVersion"], (string)data["downloadUrl"], (string)data["releasenoteUrl"] });
             Assert.NotEqual("", (string)data["lastCheckedTime"]);
+
+            // Settings without a DLM environment ask the production repository.
+            WriteRepository(r => r["clientVersion"] = "1.0.0");
+            WriteSettings(d => ((JObject)d).Remove("DLM"));
+            await Post(Upgrade + "/cloudPackage");
+            Assert.Equal("1.1.0 (120)", (string)Settings()["data"]["newPackageVersion"]);
         }
 
         [Fact]
@@ -165,7 +171,10 @@ namespace DeviceProvisionTool.Tests
 
             string recent = CheckDate(1);
             WriteSettings(d => { d["lastCheckedTime"] = recent; d["newPackageVersion"] = ""; });
-            await Post(Upgrade + "/lastCheck");
+            // The check date is read in English whatever the host's culture (Thai counts the years
+            // of another calendar).
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            try { await Post(Upgrade + "/lastCheck"); } finally { CultureInfo.DefaultThreadCurrentCulture = null; }
             data = Settings()["data"];
             Assert.Equal(recent, (string)data["lastCheckedTime"]);
             Assert.Equal("", (string)data["newPackageVersion"]);

@@ -134,6 +134,9 @@ namespace DeviceProvisionTool.Tests
             Assert.StartsWith("Model Name,Serial No.", rows[0]);
             Assert.StartsWith("AIG-301,TAIGB1000001,2.2.0,none,none,succeed,none,none,none,succeed," + aig, rows.Last(r => r.Contains("TAIGB1000001")));
             Assert.StartsWith("GW-200,TGWB20000002,2.3.0,none,none,failed,none,none,none,failed," + gw, rows.Last(r => r.Contains("TGWB20000002")));
+            (status, JToken missing) = await Send(HttpMethod.Get, "/api/v1/utility/job/" + Guid.NewGuid() + "?download=true");
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("STOP_AUTODEPLOYMENT_UNKNOWN_ERROR", (string)missing["error"]["key"]);
 
             // Success on an AIG-301: signal LEDs off, programmable LED on.
             JToken leds = JToken.Parse(LedUCO.GetLed(aig, ref ledStatus, Admin))["data"];

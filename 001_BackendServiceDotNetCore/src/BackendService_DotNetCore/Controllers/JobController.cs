@@ -38,9 +38,9 @@ namespace BackendService_DotNetCore.Controllers
                     if (Setting.isWindows) temp = fullPath.Split("\\");
                     else temp = fullPath.Split("/");
                     string fileName = temp[temp.Length - 1];
+                    var result = new FileContentResult(System.IO.File.ReadAllBytes(fullPath), "application/csv") { FileDownloadName = fileName };
                     Response.Headers["Content-Disposition"] = "attachment; filename=" + fileName;
                     Response.Headers["Content-Type"] = "application/csv";
-                    var result = new FileContentResult(System.IO.File.ReadAllBytes(fullPath), "application/csv") { FileDownloadName = fileName };
 
                     return result;
                 }

@@ -42,9 +42,10 @@ namespace DeviceProvisionToolLibrary
         }
 
         /// <summary>
-        /// Makes Setting.jobStatus for a new job on the given devices (every step "none", the
-        /// device "pending"), clears an earlier stop request and opens the job's CSV report with
-        /// its header row. The step UCOs then mark their own steps "pending".
+        /// Makes Setting.jobStatus for a new job on the given devices, one entry per address however
+        /// often it is listed (every step "none", the device "pending"), clears an earlier stop
+        /// request and opens the job's CSV report with its header row. The step UCOs then mark
+        /// their own steps "pending".
         /// </summary>
         public static JobStatus CreateJobStatus(List<string> deviceIpList, string planId)
         {
@@ -56,7 +57,7 @@ namespace DeviceProvisionToolLibrary
             }
             jobStatus.allJobsCompleted = "false";
             jobStatus.deviceOperationStatusList = new List<DeviceOperationStatusList>();
-            foreach (string ip in deviceIpList)
+            foreach (string ip in deviceIpList.Distinct())
             {
                 DeviceInfo deviceInfo = DeviceListUCO.FindDeviceInfo(ip, Setting.deviceLogin);
                 DeviceOperationStatusList deviceOperationStatus = new DeviceOperationStatusList();
@@ -184,7 +185,7 @@ namespace DeviceProvisionToolLibrary
         /// <summary>
         /// The step of a plan for the job's devices (their addresses in deviceIpList): each status
         /// entry that has not failed and that takeStep sets "pending" (it returns whether the
-        /// device takes the step) gets a fresh update time; their indexes come back.
+        /// device takes the step) gets a fresh update time; their indexes come back, each once.
         /// </summary>
         public static List<int> SetStepPending(JobStatus jobStatus, List<string> deviceIpList, Func<DeviceOperationStatusList, bool> takeStep)
         {
@@ -194,7 +195,7 @@ namespace DeviceProvisionToolLibrary
                 for (int j = 0; j < jobStatus.deviceOperationStatusList.Count; j++)
                 {
                     DeviceOperationStatusList deviceOperationStatus = jobStatus.deviceOperationStatusList[j];
-                    if (deviceOperationStatus.overallStatus == "failed" || !ip.Equals(deviceOperationStatus.ipAddress) || !takeStep(deviceOperationStatus))
+                    if (deviceOperationStatus.overallStatus == "failed" || !ip.Equals(deviceOperationStatus.ipAddress) || deviceIndexList.Contains(j) || !takeStep(deviceOperationStatus))
                         continue;
                     deviceOperationStatus.latestUpdatedTime = DateTime.UtcNow.ToString("o");
                     deviceIndexList.Add(j);

@@ -7,7 +7,7 @@ ROOT=$PWD
 # Setting.SetBasePath points every data folder here on Linux.
 PUBLISH=/usr/local/share/ThingsProProxy/publish
 STATE=$ROOT/.stubs
-WEB=001_BackendServiceDotNetCore/src/AspDotNetWebServer2
+WEB=src/AspDotNetWebServer2
 TESTS=tests/DeviceProvisionTool.Tests
 mkdir -p "$STATE"
 

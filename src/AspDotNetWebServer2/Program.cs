@@ -32,11 +32,11 @@ namespace AspDotNetWebServer2
                     {
                         string pathToContentRoot = string.Empty;
                         ProcessModule processModule = Process.GetCurrentProcess().MainModule;
-                        string modelFileName = processModule.FileName;
-                        pathToContentRoot = Path.GetDirectoryName(modelFileName);
+                        string pathToExe = processModule.FileName;
+                        pathToContentRoot = Path.GetDirectoryName(pathToExe);
                         webBuilder.UseContentRoot(pathToContentRoot);
-                        string parentDirectory =  Path.GetFullPath(Path.Combine(pathToContentRoot, "wwwroot"));
-                        webBuilder.UseWebRoot(parentDirectory);
+                        string pathToWebRoot =  Path.GetFullPath(Path.Combine(pathToContentRoot, "wwwroot"));
+                        webBuilder.UseWebRoot(pathToWebRoot);
                         webBuilder.ConfigureKestrel((o) => {
                             o.ConfigureHttpsDefaults((c) => c.ClientCertificateMode = ClientCertificateMode.NoCertificate);
                         });

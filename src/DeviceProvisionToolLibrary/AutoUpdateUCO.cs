@@ -41,8 +41,8 @@ namespace DeviceProvisionToolLibrary
                         var match = re.Match(getEligibleDevice.data.downloadUrl);
                         var zipFilename = match.Groups[1].Value + ".zip";
                         zipFilepath = Path.GetFullPath(Path.Combine(zipFolder, zipFilename));
-                        var zipFileName = Path.GetFileNameWithoutExtension(zipFilepath);
-                        zipFileFolder = Path.GetFullPath(Path.Combine(zipFolder, zipFileName));
+                        var zipFileNameWithoutExtension = Path.GetFileNameWithoutExtension(zipFilepath);
+                        zipFileFolder = Path.GetFullPath(Path.Combine(zipFolder, zipFileNameWithoutExtension));
 
                         if (!Directory.Exists(zipFileFolder))
                         {
@@ -64,8 +64,8 @@ namespace DeviceProvisionToolLibrary
                         recordConfig.autoCheckSetting = getEligibleDevice.data.autoCheckSetting;
                         recordConfig.lastCheckeTime = getEligibleDevice.data.lastCheckedTime;
                         recordConfig.showTutorial = getEligibleDevice.data.showTutorial;
-                        var confgiPath = Path.GetFullPath(Path.Combine(zipFileFolder, "SettingFile.json"));
-                        File.WriteAllText(confgiPath, JsonConvert.SerializeObject(recordConfig));
+                        var configPath = Path.GetFullPath(Path.Combine(zipFileFolder, "SettingFile.json"));
+                        File.WriteAllText(configPath, JsonConvert.SerializeObject(recordConfig));
                     }
                     result = true;
                 }
@@ -88,11 +88,11 @@ namespace DeviceProvisionToolLibrary
         public static void UpdateNewVersion()
         {
             Setting.stateData.action = "upgrade";//upgrade(正在更新) normal(平常)
-            BackgroundWorker trialworker = new BackgroundWorker();
-            trialworker.DoWork +=
+            BackgroundWorker updateWorker = new BackgroundWorker();
+            updateWorker.DoWork +=
             new DoWorkEventHandler(Update_DoWork);
 
-            trialworker.RunWorkerAsync();
+            updateWorker.RunWorkerAsync();
         }
 
         private static void Update_DoWork(object sender, DoWorkEventArgs e)
@@ -202,13 +202,13 @@ namespace DeviceProvisionToolLibrary
                 UpdateInfo updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(responseString);
 
                 var eligibleDevice = GetEligibleDeviceUCO.ReadConfig();
-                var path1 = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
+                var configPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
                 var newPackageVersion = string.Format("{0} ({1})", updateInfo.data.version, updateInfo.data.buildNumber);
 
                 eligibleDevice.data.newPackageVersion = newPackageVersion;
                 eligibleDevice.data.downloadUrl = updateInfo.data.downloadUrl;
                 eligibleDevice.data.releasenoteUrl = updateInfo.data.releaseNoteUrl;
-                File.WriteAllText(path1, JsonConvert.SerializeObject(eligibleDevice));
+                File.WriteAllText(configPath, JsonConvert.SerializeObject(eligibleDevice));
                 RecordUpgradeDate();
             }
             else
@@ -217,13 +217,13 @@ namespace DeviceProvisionToolLibrary
                 UpdateInfo updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(responseString);
 
                 var eligibleDevice = GetEligibleDeviceUCO.ReadConfig();
-                var path1 = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
+                var configPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
 
                 eligibleDevice.data.newPackageVersion = string.Empty;
                 eligibleDevice.data.downloadUrl = string.Empty;
                 eligibleDevice.data.releasenoteUrl = string.Empty;
 
-                File.WriteAllText(path1, JsonConvert.SerializeObject(eligibleDevice));
+                File.WriteAllText(configPath, JsonConvert.SerializeObject(eligibleDevice));
                 RecordUpgradeDate();
             }
 
@@ -249,14 +249,14 @@ namespace DeviceProvisionToolLibrary
         public static void RecordUpgradeDate()
         {
             var eligibleDevice = GetEligibleDeviceUCO.ReadConfig();
-            var path1 = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
+            var configPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
             //Aug 09, 2020 14:13:08
             var month = DateTime.Now.ToString("MMMM", new System.Globalization.CultureInfo("en-us")).Substring(0, 3);
             var restOfTimeString = DateTime.Now.ToString(" dd, yyyy HH:mm:ss", new System.Globalization.CultureInfo("en-us"));
             var lastCheckedTime = month + restOfTimeString;
 
             eligibleDevice.data.lastCheckedTime = lastCheckedTime;
-            File.WriteAllText(path1, JsonConvert.SerializeObject(eligibleDevice));
+            File.WriteAllText(configPath, JsonConvert.SerializeObject(eligibleDevice));
         }
 
         public static string GetMessage()
@@ -329,19 +329,19 @@ namespace DeviceProvisionToolLibrary
         public static void SetCloseStatus(bool status)
         {
             var eligibleDevice = GetEligibleDeviceUCO.ReadConfig();
-            var confgiPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
+            var configPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
 
             eligibleDevice.data.closeStatus = status;
-            File.WriteAllText(confgiPath, JsonConvert.SerializeObject(eligibleDevice));
+            File.WriteAllText(configPath, JsonConvert.SerializeObject(eligibleDevice));
         }
 
         public static void SetAutoChecking(bool status)
         {
             var eligibleDevice = GetEligibleDeviceUCO.ReadConfig();
-            var confgiPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
+            var configPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "ThingsProProxy.json"));
 
             eligibleDevice.data.autoCheckSetting = status;
-            File.WriteAllText(confgiPath, JsonConvert.SerializeObject(eligibleDevice));
+            File.WriteAllText(configPath, JsonConvert.SerializeObject(eligibleDevice));
         }
 
         public static void AutoCheckUpdate()

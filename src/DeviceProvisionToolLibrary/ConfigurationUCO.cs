@@ -215,7 +215,7 @@ namespace DeviceProvisionToolLibrary
                             !jobStatus.deviceOperationStatusList[deviceIndexList[deviceIndex]].configurationStatus.Equals("failed"))
                             {
                                 BackgroundWorker backgroundWorker = new BackgroundWorker();
-                                backgroundWorker.DoWork += new DoWorkEventHandler(BGW_DoWork2);
+                                backgroundWorker.DoWork += new DoWorkEventHandler(BGW_ConfigurationImport);
                                 // The worker sets the status to "running" itself, so until it
                                 // does, the next poll could still see "pending".
                                 backgroundWorker.RunWorkerAsync(deviceIndexList[deviceIndex]);
@@ -262,7 +262,7 @@ namespace DeviceProvisionToolLibrary
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private async void BGW_DoWork2(object sender, DoWorkEventArgs e)
+        private async void BGW_ConfigurationImport(object sender, DoWorkEventArgs e)
         {
             // The argument is an index into deviceOperationStatusList, not into deviceIndexList.
             int deviceIndex = (int)e.Argument;

@@ -241,12 +241,12 @@ namespace DeviceProvisionToolLibrary
         public static string createToken(string resourceUri, string keyName, string key, int expiryInSeconds)
         {
             TimeSpan sinceEpoch = DateTime.UtcNow - new DateTime(1970, 1, 1);
-            var week = Convert.ToString((int)sinceEpoch.TotalSeconds + expiryInSeconds);
-            var stringToSign = WebUtility.UrlEncode(resourceUri) + "\n" + week;
+            var expiry = Convert.ToString((int)sinceEpoch.TotalSeconds + expiryInSeconds);
+            var stringToSign = WebUtility.UrlEncode(resourceUri) + "\n" + expiry;
             var hmac = new HMACSHA256(Convert.FromBase64String(key));
             var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
 
-            var token = string.Format(CultureInfo.InvariantCulture, "SharedAccessSignature sr={0}&sig={1}&se={2}", WebUtility.UrlEncode(resourceUri), WebUtility.UrlEncode(signature), week);
+            var token = string.Format(CultureInfo.InvariantCulture, "SharedAccessSignature sr={0}&sig={1}&se={2}", WebUtility.UrlEncode(resourceUri), WebUtility.UrlEncode(signature), expiry);
             if (!string.IsNullOrEmpty(keyName))
             {
                 token = token + "&skn=" + keyName;

@@ -37,8 +37,8 @@ namespace DeviceProvisionToolLibrary
             // ends the loop after one try. Only a 200 leaves the device unlocked.
             do
             {
-                string responseString = string.Empty;
-                statusCode = LoginDevice.GetLogin(deviceLogin, deviceInfo.ipv6Address, "/api/v1/auth", ref responseString);
+                string token = string.Empty;
+                statusCode = LoginDevice.GetLogin(deviceLogin, deviceInfo.ipv6Address, "/api/v1/auth", ref token);
                 if (statusCode == 200)
                 {
                     SoftwareUpgradeUCO.GetCurrentFirmwareVersion(deviceInfo.ipv6Address, ref statusCode, ref softwareVersion, ref firmwareVersion, deviceLogin);
@@ -117,28 +117,28 @@ namespace DeviceProvisionToolLibrary
             // Worked example: "00:11:22:33:44:55" becomes "001122fffe334455", then the 0x02 bit of
             // the first byte is flipped, giving "02...", which is written out as "2" with no
             // leading zero.
-            string convertType = Regex.Replace(mac, "[:-]", string.Empty);
+            string interfaceId = Regex.Replace(mac, "[:-]", string.Empty);
 
-            convertType = convertType.Insert(6, "fffe");
-            int VALUE = Convert.ToInt32(convertType.Substring(0, 2), 16);
+            interfaceId = interfaceId.Insert(6, "fffe");
+            int VALUE = Convert.ToInt32(interfaceId.Substring(0, 2), 16);
             int BIT07 = 2;
             int result = VALUE ^ BIT07;
 
             string resultString = result.ToString("X");
 
-            convertType = resultString + convertType.Substring(2);
+            interfaceId = resultString + interfaceId.Substring(2);
 
             string temp = string.Empty;
             // Only the first character of the raw MAC is checked, so this relies on the hex form
             // of the flipped byte having lost a leading zero.
             if (mac[0] == '0')// 前綴是0,補上fe80::
             {
-                temp += "fe80::" + convertType.Substring(0, 3) + ":";
-                temp = (temp + Regex.Replace(convertType.Substring(3), ".{4}", "${0}:")).TrimEnd(':');
+                temp += "fe80::" + interfaceId.Substring(0, 3) + ":";
+                temp = (temp + Regex.Replace(interfaceId.Substring(3), ".{4}", "${0}:")).TrimEnd(':');
             }
             else
             {
-                temp = ("fe80::" + Regex.Replace(convertType, ".{4}", "${0}:")).TrimEnd(':');
+                temp = ("fe80::" + Regex.Replace(interfaceId, ".{4}", "${0}:")).TrimEnd(':');
             }
 
             // Drops one leading zero after each colon, shortening groups such as ":0a0b" to

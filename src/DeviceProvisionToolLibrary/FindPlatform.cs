@@ -52,7 +52,7 @@ namespace DeviceProvisionToolLibrary
            
         }
 
-        private static void GetNetNeighbor(ref List<PlatformDevicesItem> PlatformDevicesItem)
+        private static void GetNetNeighbor(ref List<PlatformDevicesItem> platformInfoList)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace DeviceProvisionToolLibrary
                             newplatformItem.macAddress = result.Members["LinkLayerAddress"].Value.ToString();
                             newplatformItem.modelName = "";
                             Console.WriteLine("ipv6: {0}", newplatformItem.ipv6Address);
-                            PlatformDevicesItem.Add(newplatformItem);
+                            platformInfoList.Add(newplatformItem);
                         }
                     }
                 }
@@ -99,11 +99,11 @@ namespace DeviceProvisionToolLibrary
             for (int i = 0; i < platformInfoList.Count; i++)
             {
                 _deviceCount++;
-                BackgroundWorker BGW_Tcping = new BackgroundWorker();
-                BGW_Tcping.DoWork += new DoWorkEventHandler(BGW_GetPlatformInfo);
+                BackgroundWorker bgwPlatformInfo = new BackgroundWorker();
+                bgwPlatformInfo.DoWork += new DoWorkEventHandler(BGW_GetPlatformInfo);
                 List<object> arg = new List<object>();
                 arg.Add(platformInfoList[i]);
-                BGW_Tcping.RunWorkerAsync(arg);
+                bgwPlatformInfo.RunWorkerAsync(arg);
             }
 
             //timeout 20s
@@ -196,9 +196,9 @@ namespace DeviceProvisionToolLibrary
                             result = shellStream.Expect(new Regex(@"([$#>:])"), new TimeSpan(0, 0, 2));
 
                             string strPCreg = "firmware";
-                            Regex regTPGInstalled = new Regex(strPCreg);
-                            Match matchTPGInstalled = regTPGInstalled.Match(result);
-                            if (matchTPGInstalled.Success)
+                            Regex regAppmanVersion = new Regex(strPCreg);
+                            Match matchAppmanVersion = regAppmanVersion.Match(result);
+                            if (matchAppmanVersion.Success)
                             {
                                 appmanVersionInstalled = true;
                                 Debug.WriteLine(platformDevices.ipv6Address + " install successed");

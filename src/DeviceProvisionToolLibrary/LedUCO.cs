@@ -24,8 +24,8 @@ namespace DeviceProvisionToolLibrary
             DeviceTask deviceTask = new DeviceTask();
             deviceTask.method = "GET";
             deviceTask.path = "/api/v1/device/leds";
-            DeviceApi com = new DeviceApi(deviceLogin, ipAddress);
-            com.Execute(deviceTask, ref statusCode, ref content);
+            DeviceApi deviceApi = new DeviceApi(deviceLogin, ipAddress);
+            deviceApi.Execute(deviceTask, ref statusCode, ref content);
             return content;
         }
         /// <summary>

@@ -39,9 +39,9 @@ namespace DeviceProvisionToolLibrary
 
 
             // - ex: receive filename: sample.tar.gz, use regular expressions to filter out "sample"
-            string textTura = @"[/a-zA-Z_0-9-.+=@]*\.tar\.gz$";
+            string tarGzPattern = @"[/a-zA-Z_0-9-.+=@]*\.tar\.gz$";
             // A name like "a/b.tar.gz" yields "a/b" as the folder.
-            Regex regex = new Regex(textTura);
+            Regex regex = new Regex(tarGzPattern);
 
             // regex.Match(filename) ; filename = sample.tar.gz
             // match.value ==> sample.tar.gz
@@ -142,11 +142,11 @@ namespace DeviceProvisionToolLibrary
             //    fileName = "test.sh"
             sshClient.RunCommand("chmod +x " + ShellQuote(fileName));
             SshCommand response = sshClient.RunCommand("test -x " + ShellQuote(fileName));
-            int upgradeResult = response.ExitStatus;
+            int testExitStatus = response.ExitStatus;
 
             linuxResponse.exit = -1;
 
-            if (upgradeResult == 0)
+            if (testExitStatus == 0)
             {
                 try
                 {

@@ -54,8 +54,8 @@ namespace DeviceProvisionToolLibrary
                     {
                         using (var buffer = new StreamWriter(stream))
                         {
-                            var log2L = string.Format("{0} {1}", DateTime.Now.ToString("o"), message) + Environment.NewLine;
-                            buffer.WriteLine(log2L);
+                            var logLine = string.Format("{0} {1}", DateTime.Now.ToString("o"), message) + Environment.NewLine;
+                            buffer.WriteLine(logLine);
                         }
                         stream.Close();
                     }

@@ -14,7 +14,7 @@ namespace DeviceProvisionToolLibrary
 {
     public class LoginDevice
     {
-        public static int GetLogin(Login loginInfo, string ipAddress, string restRequest, ref string deviceToken)
+        public static int GetLogin(Login loginInfo, string ipAddress, string path, ref string deviceToken)
         {
             int statusCode = 0;
             try
@@ -30,16 +30,16 @@ namespace DeviceProvisionToolLibrary
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 url = string.Format("https://{0}", ipAddress);
-                var options = new RestClient(url);
+                var client = new RestClient(url);
 
-                var request1 = new RestRequest(restRequest, Method.POST);
-                request1.RequestFormat = DataFormat.Json;
-                request1.Timeout = 3000;
-                request1.AddHeader("Content-Type", "application/json");
-                request1.AddHeader("Authorization", "Bearer " );
-                request1.AddParameter("application/json", postData, ParameterType.RequestBody);
+                var request = new RestRequest(path, Method.POST);
+                request.RequestFormat = DataFormat.Json;
+                request.Timeout = 3000;
+                request.AddHeader("Content-Type", "application/json");
+                request.AddHeader("Authorization", "Bearer " );
+                request.AddParameter("application/json", postData, ParameterType.RequestBody);
 
-                var loginResponse = options.Execute(request1);
+                var loginResponse = client.Execute(request);
 
                string resultString = loginResponse.Content;
                 if (resultString.IndexOf("token") != -1)

@@ -208,7 +208,7 @@ namespace DeviceProvisionToolLibrary
             // Reads email, password, enableAutoConnect, reconnectInterval and projectName from the
             // task payload; a missing key throws KeyNotFoundException.
             payloadList = JsonConvert.DeserializeObject<Dictionary<string, object>>(deviceTask.payload.ToString());
-            Login worker = new DlmLogin
+            Login dlmLogin = new DlmLogin
             {
                 email = payloadList["email"].ToString(),
                 password = payloadList["password"].ToString()
@@ -247,7 +247,7 @@ namespace DeviceProvisionToolLibrary
             Setting.logger.LogEvent("dlmSettings environment = " + environment);
             // The cloud worker is created here and reused by GetCertandKey, so it must exist
             // before enrollment runs.
-            dlmApiWorker = new DeviceApi(environment, worker);
+            dlmApiWorker = new DeviceApi(environment, dlmLogin);
             try
             {
                 List<DataItem> projectsList = GetProjectList(ref statusCode, ref responseString, dlmApiWorker);

@@ -36,10 +36,10 @@ namespace DeviceProvisionToolLibrary
                 bgwPlatformInfo.RunWorkerAsync();
 
 
-                BackgroundWorker bgwTpeCreateCmd = new BackgroundWorker();
-                bgwTpeCreateCmd.DoWork += new DoWorkEventHandler(TPE_DoWork);
-                bgwTpeCreateCmd.RunWorkerCompleted += new RunWorkerCompletedEventHandler(TPE_RunWorkerCompleted);
-                bgwTpeCreateCmd.RunWorkerAsync();
+                BackgroundWorker bgwTpeScan = new BackgroundWorker();
+                bgwTpeScan.DoWork += new DoWorkEventHandler(TPE_DoWork);
+                bgwTpeScan.RunWorkerCompleted += new RunWorkerCompletedEventHandler(TPE_RunWorkerCompleted);
+                bgwTpeScan.RunWorkerAsync();
 
 
                 int retryCount = 0;

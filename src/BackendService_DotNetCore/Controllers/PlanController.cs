@@ -178,10 +178,10 @@ namespace BackendService_DotNetCore.Controllers
                     string fileName = fileNames[fileNames.Length - 1];
                     Response.Headers["Content-Disposition"] = "attachment; filename=" + fileName + ".zip";
                     Response.Headers["Content-Type"] = "application/zip";
-                    var file1 = new FileContentResult(System.IO.File.ReadAllBytes(filePath), "application/zip") {
+                    var result = new FileContentResult(System.IO.File.ReadAllBytes(filePath), "application/zip") {
                         FileDownloadName = fileName + ".zip"
                     };
-                    return file1;
+                    return result;
                 }
                 else
                 {

@@ -17,7 +17,6 @@ namespace AspDotNetWebServer2
     {
         public static async Task Main(string[] args)
         {
-            string pathToContentRoot = string.Empty;
             await CreateHostBuilder(args).Build().RunAsync();
         }
 

@@ -19,7 +19,7 @@ namespace DeviceProvisionToolLibrary
 
         public dynamic ReadJSONConfigFile() {
             // Plain concatenation, so BaseDirectoryPath must end with a directory separator.
-            string configFileLocation = Setting.BaseDirectoryPath + "ThingsProProxy.json"; ;
+            string configFileLocation = Setting.BaseDirectoryPath + "ThingsProProxy.json";
             string json = File.ReadAllText(configFileLocation);
             dynamic _jsonReader = JsonConvert.DeserializeObject(json);
 

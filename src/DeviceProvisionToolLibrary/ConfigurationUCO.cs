@@ -305,12 +305,11 @@ namespace DeviceProvisionToolLibrary
                 {
                     int retryProvision = 0;
                     string responseString = string.Empty;
-                    DeviceSecurityUCO.ProvisioningConfiguration provisioningConfiguration = new DeviceSecurityUCO.ProvisioningConfiguration();
                     // Tries to turn off provisioning configuration up to 3 times, 5 seconds apart;
                     // only the status of the enable call decides success.
                     do
                     {
-                        provisioningConfiguration = TpeInstallUCO.GetProvisioningConfiguration(jobStatus.deviceOperationStatusList[deviceIndex].ipAddress, ref statusCode, newlogin);
+                        TpeInstallUCO.GetProvisioningConfiguration(jobStatus.deviceOperationStatusList[deviceIndex].ipAddress, ref statusCode, newlogin);
                         statusCode = TpeInstallUCO.EnableProvisioningConfiguration(jobStatus.deviceOperationStatusList[deviceIndex].ipAddress, ref responseString, false, newlogin);
                         if (statusCode == 200)
                         {
@@ -320,7 +319,7 @@ namespace DeviceProvisionToolLibrary
                         {
                             retryProvision++;
                             Thread.Sleep(5000);
-                        };
+                        }
                     } while (retryProvision < 3);
 
                     // An HTTP 200 from the provisioning call is required before the file is
@@ -581,7 +580,6 @@ namespace DeviceProvisionToolLibrary
         {
             int statusCode = 0;
             HttpWebResponse firstResponse = null;
-            HttpWebResponse lastResponse = null;
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string url = "https://" + ipAddress + "/api/v1/system/configuration";
@@ -598,7 +596,6 @@ namespace DeviceProvisionToolLibrary
                 // Redirects are not followed, so a redirect reply skips the download and its
                 // status code is returned.
                 firstRequest.AllowAutoRedirect = false;
-                string newResponse = string.Empty;
             }
             catch (Exception)
             {

@@ -43,7 +43,6 @@ namespace DeviceProvisionToolLibrary
         }
         public DeviceApi(Login login, string ip)
         {
-            string content = string.Empty;
             string token = string.Empty;
             this.ip = ip;
             // loginStatus keeps the login result so callers can stop on 401. The other
@@ -54,7 +53,6 @@ namespace DeviceProvisionToolLibrary
         }
         public DeviceApi(string env, Login login)
         {
-            string content = string.Empty;
             string token = string.Empty;
             string ip;
             // "dev" and "develop" reach the same host; any unrecognised environment falls back to
@@ -96,8 +94,7 @@ namespace DeviceProvisionToolLibrary
         public void SetHost(string hostname, string keyName, string key)
         {
             this.ip = hostname;
-            string test = createToken(hostname, keyName, key, 60);
-            this.token = test;
+            this.token = createToken(hostname, keyName, key, 60);
             Authorization = string.Empty;
         }
 

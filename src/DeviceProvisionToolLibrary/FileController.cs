@@ -22,9 +22,7 @@ namespace DeviceProvisionToolLibrary
         }
 
         public static string ReadFile(string fileName){
-            String str = "";
-            str = System.IO.File.ReadAllText(@fileName);
-            return str;
+            return System.IO.File.ReadAllText(@fileName);
         }
 
         public static void DeleteFile(string fileName){
@@ -171,8 +169,6 @@ namespace DeviceProvisionToolLibrary
 
         public static int UploadFileToServer(string ipAddress, string api, string fileName)
         {
-            string responseString = string.Empty;
-
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Certificates.Instance.GetCertificatesAutomatically();
             string serverUrl = string.Format("https://{0}", ipAddress);
@@ -184,18 +180,16 @@ namespace DeviceProvisionToolLibrary
             request.AddFile("file", fileName);
             IRestResponse response = restClient.Execute(request);
             string content = response.Content; //save for error message using
-            int code = ((int)response.StatusCode);
-            return code;
+            return (int)response.StatusCode;
         }
 
         public static long GetHardDiskFreeSpace(string str_HardDiskName)
         {
             long freeSpace = 0;
-            string str_HardDiskPath = str_HardDiskName;
             DriveInfo[] drives = DriveInfo.GetDrives();
             foreach (DriveInfo drive in drives)
             {
-                if (drive.Name == str_HardDiskPath)
+                if (drive.Name == str_HardDiskName)
                 {
                     freeSpace = (drive.TotalFreeSpace / 1073741824);// bytes to GB
                 }

@@ -439,7 +439,7 @@ namespace DeviceProvisionToolLibrary
 
                 Console.WriteLine("  Index ............................. : {0}", property6.Index);
                 Console.WriteLine("  MTU ............................... : {0}", property6.Mtu);
-                PingReply firstReply = ping.Send(String.Format("ff02::1%{0}", property6.Index), 1000);
+                ping.Send(String.Format("ff02::1%{0}", property6.Index), 1000);
 
             }
             if (interfaceCount == 0)

@@ -229,7 +229,6 @@ namespace DeviceProvisionToolLibrary
         private async void BGW_LinuxCommand(object sender, DoWorkEventArgs e)
         {
             
-            string context = string.Empty;
             int deviceIndex = (int)e.Argument;
             Debug.WriteLine("[Info]:Prepare to device Linux Command of" + jobStatus.deviceOperationStatusList[deviceIndex].ipAddress);
             Setting.logger.LogEvent("[Info]:Prepare to device Linux Command of" + jobStatus.deviceOperationStatusList[deviceIndex].ipAddress);

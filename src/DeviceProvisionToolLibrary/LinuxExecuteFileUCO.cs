@@ -27,15 +27,10 @@ namespace DeviceProvisionToolLibrary
             sshClient.Connect();
             using ShellStream shellStreamSSH = sshClient.CreateShellStream("vt-100", 80, 60, 800, 600, 65536);
 
-            string responseSSH = string.Empty;
-
             // Writes "sudo su" and then the password to an interactive shell. The commands below
             // use separate RunCommand channels, so they do not run inside this root shell.
             shellStreamSSH.WriteLine("sudo su");
             shellStreamSSH.WriteLine(scpParameter.password);
-
-
-            int permission = 0;
 
 
             // - ex: receive filename: sample.tar.gz, use regular expressions to filter out "sample"
@@ -163,7 +158,7 @@ namespace DeviceProvisionToolLibrary
                         Thread.Sleep(1000);
                         j++;
                     }
-                    string result = cmd.EndExecute(ar);
+                    cmd.EndExecute(ar);
 
                     linuxResponse.exit = cmd.ExitStatus;
                     linuxResponse.responseString = cmd.Result;

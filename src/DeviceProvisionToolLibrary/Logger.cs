@@ -9,7 +9,6 @@ namespace DeviceProvisionToolLibrary
         public string FilePath { get; set; }
         public string FileName { get; set; }
         public string LogPath { get; set; }
-        private string logPath;
         private int logSize;
         public Logger()
         {

@@ -107,13 +107,11 @@ namespace DeviceProvisionToolLibrary
             if (Setting.supportedModelsList.Count==0)
             {
                 EligibleDeviceRoot root = GetEligibleDeviceUCO.ReadConfig();
-                int j = 0;
                 for (int i = 0; i < root.data.models.Count; i++)
                 {
                     for (int x = 0; x < root.data.models[i].modelName.Count; x++)
                     {
                         Setting.supportedModelsList.Add(root.data.models[i].modelName[x]);
-                        j++;
                     }
 
                 }
@@ -126,8 +124,7 @@ namespace DeviceProvisionToolLibrary
             tpeAndPlatformList = ScanTpeAndPlatformDevice();
             for (int i = 0; i < tpeAndPlatformList.data.tpeDevices.Count; i++)
             {
-                DeviceInfo device = new DeviceInfo();
-                device = tpeAndPlatformList.data.tpeDevices[i];
+                DeviceInfo device = tpeAndPlatformList.data.tpeDevices[i];
                 deviceList.Add(device);
             }
 

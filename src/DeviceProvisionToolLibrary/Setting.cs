@@ -90,13 +90,12 @@ public class Setting
         else
         {
             Console.WriteLine("BaseDirectoryPath= " + BaseDirectoryPath);
-            value = ("/usr/local/share/ThingsProProxy/publish" as object);
+            value = "/usr/local/share/ThingsProProxy/publish";
         }
         
         if (value != null)
         {
-            string baseFolderPath = value.ToString();
-            BaseDirectoryPath = baseFolderPath;
+            BaseDirectoryPath = value.ToString();
             savePath = Path.GetFullPath(Path.Combine(BaseDirectoryPath, "PlanFolder"));
             loadPlanPath = Path.GetFullPath(Path.Combine(BaseDirectoryPath, "LoadPlanFolder"));
             autoUpdateFolderPath = Path.GetFullPath(Path.Combine(BaseDirectoryPath, "AutoUpdateFolder"));

@@ -39,8 +39,7 @@ namespace StaticFilesSample
             })
             .ConfigurePrimaryHttpMessageHandler(h =>
             {
-                var handler = new HttpClientHandler();
-                return handler;
+                return new HttpClientHandler();
             });
         }
 

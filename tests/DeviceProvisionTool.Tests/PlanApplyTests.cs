@@ -18,7 +18,7 @@ using Xunit;
 namespace DeviceProvisionTool.Tests
 {
     /// <summary>
-    /// Job 22: a loaded plan applied to scanned devices, against the device, DLM and IoT Hub
+    /// A loaded plan applied to scanned devices, against the device, DLM and IoT Hub
     /// stand-ins. The devices' changes (password, software version, provisioning schedule) are
     /// put back after each test.
     /// </summary>

@@ -27,7 +27,7 @@ namespace BackendService_DotNetCore.Controllers
                 string fileName = deviceInfo.serialNumber + ".tar.gz";
                 string filePath = Path.Combine(environment.WebRootPath, fileName);
                 FileController.DeleteFile(filePath);
-                if (ConfigurationUCO.ExportConfiguration(Setting.deviceLogin, deviceInfo.ipv6Address, filePath) != 200)
+                if (ConfigurationUCO.ExportConfiguration(Setting.deviceLogin, deviceInfo.ipv6Address, filePath) != StatusCodes.Status200OK)
                     throw new Exception("Export configuration of " + serialNumber + " failed");
                 string url = Request.Scheme + "://" + Request.Host + "/" + fileName;
                 ExportConfigUrlRoot exportConfigUrlRoot = new ExportConfigUrlRoot();

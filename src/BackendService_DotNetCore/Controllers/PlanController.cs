@@ -120,8 +120,7 @@ namespace BackendService_DotNetCore.Controllers
             int statusCode = 0;
             if (Setting.PlanUCO != null)
             {
-                PlanUCO planUCO = new PlanUCO();
-                planUCO = Setting.PlanUCO;
+                PlanUCO planUCO = Setting.PlanUCO;
                 if (apply)
                 {
                     Setting.SoftwareUpgradeByUrlList.Clear();
@@ -205,8 +204,7 @@ namespace BackendService_DotNetCore.Controllers
         public IActionResult Get(string planId)
         {
             int statusCode = 400;
-            dynamic planStatus = null;
-            planStatus = PlanUCO.GetCreatePlanStatus(planId, out statusCode);
+            dynamic planStatus = PlanUCO.GetCreatePlanStatus(planId, out statusCode);
             if (statusCode == 200)
             {
                 return StatusCode(statusCode, planStatus);
@@ -225,7 +223,7 @@ namespace BackendService_DotNetCore.Controllers
         public IActionResult OverviewGet(string planId)
         {
             Setting.errorData = new ErrorData { error = new Error() };
-            PlanContent overview = new PlanContent();
+            PlanContent overview;
             try
             {
                 overview = Setting.PlanContent;
